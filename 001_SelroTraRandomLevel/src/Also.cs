@@ -805,10 +805,10 @@ namespace SelroTra.RandomLevel
         /// <summary>One consistent snapshot of what the entries need to judge the situation.</summary>
         public static EntryState Read()
         {
-            // Defaults hold for any value whose read fails: phase InGame, and not in a lobby, not
+            // Defaults hold for any value whose read fails: phase InLevel, and not in a lobby, not
             // host, session not usable. Each read has its own guard, so one failure leaves the
             // others intact.
-            GamePhase phase = GamePhase.InGame;
+            GamePhase phase = GamePhase.InLevel;
             bool inLobby = false;
             bool isMaster = false;
             bool sessionUsable = false;
@@ -827,7 +827,7 @@ namespace SelroTra.RandomLevel
             catch (Exception error)
             {
                 Plugin.WarnOnce("state-read", error);
-                phase = GamePhase.InGame; // cannot read the state: err toward visible, never toward hidden
+                phase = GamePhase.InLevel; // cannot read the state
             }
             try
             {
@@ -914,19 +914,19 @@ namespace SelroTra.RandomLevel
                 + " replicationSetup=" + repSetup;
         }
 
-        /// <summary>Map a game state name to its entry phase (unreadable -> InGame, the visible side).</summary>
+        /// <summary>Map a game state name to its entry phase (unreadable -> InLevel).</summary>
         public static GamePhase PhaseOf(eGameStateName name)
         {
             try
             {
                 // The enum name, not its number, is passed to EntryPolicy.PhaseOf. Any exception
-                // there, or in ToString, maps to InGame and is logged once under "phase-read".
+                // there, or in ToString, maps to InLevel and is logged once under "phase-read".
                 return EntryPolicy.PhaseOf(name.ToString());
             }
             catch (Exception error)
             {
                 Plugin.WarnOnce("phase-read", error);
-                return GamePhase.InGame;
+                return GamePhase.InLevel;
             }
         }
     }

@@ -81,6 +81,52 @@ namespace SelroTra.RandomLevel
             }
         }
 
+        // The mirror of EnsureRegistered: the table is copied without the pointer, swapped in and
+        // the page rebuilds its cursor table. A null page or a zero pointer does nothing.
+        internal static void Unregister(CellMenu.CM_PageBase page, IntPtr pointer)
+        {
+            if (page == null || pointer == IntPtr.Zero)
+            {
+                return;
+            }
+
+            try
+            {
+                if (!Contains(page, pointer))
+                {
+                    return;
+                }
+
+                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<CellMenu.iCellMenuCursorItem> current = page.m_allItems;
+                int kept = 0;
+                for (int i = 0; i < current.Length; i++)
+                {
+                    if (current[i] == null || current[i].Pointer != pointer)
+                    {
+                        kept++;
+                    }
+                }
+
+                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<CellMenu.iCellMenuCursorItem> shrunk =
+                    new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<CellMenu.iCellMenuCursorItem>(kept);
+                int next = 0;
+                for (int i = 0; i < current.Length; i++)
+                {
+                    if (current[i] == null || current[i].Pointer != pointer)
+                    {
+                        shrunk[next++] = current[i];
+                    }
+                }
+
+                page.m_allItems = shrunk;
+                page.UpdateCellMenuCursorItems();
+            }
+            catch (Exception ex)
+            {
+                Plugin.WarnOnce("cursor-unregister", ex);
+            }
+        }
+
         // Reads the live table only.
         private static bool Contains(CellMenu.CM_PageBase page, IntPtr pointer)
         {

@@ -126,9 +126,9 @@ namespace SelroTra.RandomLevel
                 catch (Exception ex)
                 {
                     Plugin.WarnOnce("entries-state", ex);
-                    // If the state cannot be read, a fallback with phase Unknown is used, so every
+                    // If the state cannot be read, a fallback with phase Other is used, so every
                     // entry still gets a fresh decision instead of keeping its old visibility.
-                    state = new EntryState(GamePhase.Unknown, false, false, true);
+                    state = new EntryState(GamePhase.Other, false, false, true);
                 }
 
                 for (int i = 0; i < EntrySwitches.All.Length; i++)
@@ -183,7 +183,7 @@ namespace SelroTra.RandomLevel
 
         /// <summary>
         /// Single-point form that LobbyEntry calls after it builds, places or blocks its clone. It
-        /// reads fresh state with the same Unknown fallback that Refresh uses.
+        /// reads fresh state with the same Other fallback that Refresh uses.
         /// </summary>
         internal static void Apply(EntryPoint point)
         {
@@ -195,7 +195,7 @@ namespace SelroTra.RandomLevel
             catch (Exception ex)
             {
                 Plugin.WarnOnce("entries-state", ex);
-                state = new EntryState(GamePhase.Unknown, false, false, true);
+                state = new EntryState(GamePhase.Other, false, false, true);
             }
 
             Apply(state, point);
@@ -294,7 +294,7 @@ namespace SelroTra.RandomLevel
 
         /// <summary>
         /// The checks run in order and the first match wins. For example, a lobby member who is not
-        /// master gets the first hint even when the phase is Unknown.
+        /// master gets the first hint even when the phase is Other.
         /// </summary>
         private static string HintFor(EntryState state, string reason)
         {
@@ -303,12 +303,12 @@ namespace SelroTra.RandomLevel
                 return "仅房主可更改行动";
             }
 
-            if (state.Phase == GamePhase.Mission && state.InLobby)
+            if (state.Phase == GamePhase.InLevel && state.InLobby)
             {
                 return "大厅状态异常，稍后再试";
             }
 
-            if (state.Phase == GamePhase.Unknown)
+            if (state.Phase == GamePhase.Other)
             {
                 return "当前状态不可用";
             }

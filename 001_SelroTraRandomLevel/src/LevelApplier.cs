@@ -300,7 +300,7 @@ internal static partial class LevelApplier
 			return ApplyOutcome.Refused;
 		}
 
-		if (switchRoute == SwitchRoute.NativeChange)
+		if (switchRoute == SwitchRoute.SameRundownChange)
 		{
 			return TryChange(target, data, window, page, out detail);
 		}
@@ -1124,6 +1124,93 @@ internal static partial class LevelApplier
 	}
 
 	/// <summary>
+	/// Whether the game's active expedition is the pending change, judged by ConfirmationPolicy:
+	/// tier and index from the active-expedition packet, the same object or an equal nonzero
+	/// layout, the active row in the pending rundown, and for a switch the room it was issued in.
+	/// The deadline is not read here.
+	/// </summary>
+	private static bool MatchesActive(PendingChange pending, out string detail)
+	{
+		try
+		{
+			pActiveExpedition activeData = RundownManager.GetActiveExpeditionData();
+			ExpeditionInTierData active = RundownManager.ActiveExpedition;
+			if (active == null)
+			{
+				detail = "the game reports no active expedition";
+				return false;
+			}
+
+			uint layout = active.LevelLayoutData;
+			bool sameObject = pending.DataPointer != IntPtr.Zero && active.Pointer == pending.DataPointer;
+			bool place = (int)activeData.tier == pending.Tier && activeData.expeditionIndex == pending.Index &&
+			             (sameObject || (pending.Layout != 0 && layout == pending.Layout));
+
+			string key = null;
+			try { key = RundownManager.ActiveRundownKey; }
+			catch (Exception ex) { Plugin.WarnOnce("confirm-active-key", ex); }
+
+			bool inBlock = ActiveBelongsToBlock(pending.RundownKey, active, out string blockDetail);
+			bool sameRoom = SameRoomAsIssued(pending, out string roomDetail);
+			bool confirmed = ConfirmationPolicy.Confirms(
+				new ConfirmFacts(place, string.Equals(key, pending.RundownKey, StringComparison.Ordinal), inBlock, pending.Route == RouteSwitch, sameRoom),
+				out string reason);
+
+			detail = reason + ": active tier" + (int)activeData.tier + "/exp" + activeData.expeditionIndex + "/layout" + layout +
+			         " sameObject=" + sameObject + ", wanted tier" + pending.Tier + "/exp" + pending.Index + "/layout" + pending.Layout +
+			         " rundown=" + (string.IsNullOrEmpty(key) ? "<not reported>" : key) + " (" + blockDetail + "; " + roomDetail + ") " +
+			         NativeIdentity(active);
+			return confirmed;
+		}
+		catch (Exception ex)
+		{
+			Plugin.WarnOnce("confirm-active", ex);
+			detail = "active expedition unreadable: " + ex.GetType().Name;
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Whether the expedition window now shows the pending change; WindowIdentityPolicy decides
+	/// from the window's key, tier, index, layout and object against the record, and only Match
+	/// counts.
+	/// </summary>
+	private static bool MatchesPreview(PendingChange pending, out string detail)
+	{
+		CM_ExpeditionWindow window = Window();
+		if (window == null)
+		{
+			detail = "the expedition window is unavailable";
+			return false;
+		}
+
+		try
+		{
+			ExpeditionInTierData windowData = window.m_data;
+			uint windowLayout = windowData == null ? 0 : windowData.LevelLayoutData;
+			bool sameObject = windowData != null && pending.DataPointer != IntPtr.Zero && windowData.Pointer == pending.DataPointer;
+			bool sameLayout = pending.Layout != 0 && windowLayout == pending.Layout;
+			bool sameIndex = (int)window.m_tier == pending.Tier && window.m_expIndex == pending.Index;
+			string windowKey = ReadWindowKey(window);
+			WindowIdentity identity = WindowIdentityPolicy.Decide(
+				new WindowFacts(windowKey, pending.RundownKey, sameIndex, sameLayout, sameObject),
+				out string identityReason);
+
+			detail = "window shows tier" + (int)window.m_tier + "/exp" + window.m_expIndex + "/layout" + windowLayout +
+			         " rundown=" + (string.IsNullOrEmpty(windowKey) ? "<not reported>" : windowKey) +
+			         ", wanted tier" + pending.Tier + "/exp" + pending.Index + "/layout" + pending.Layout +
+			         " rundown=" + pending.RundownKey + " -> " + identity + " (" + identityReason + ")";
+			return identity == WindowIdentity.Match;
+		}
+		catch (Exception ex)
+		{
+			Plugin.WarnOnce("confirm-preview", ex);
+			detail = "the window selection is unreadable: " + ex.GetType().Name;
+			return false;
+		}
+	}
+
+	/// <summary>
 	/// Decides whether the active row belongs to the named rundown. A key in the active-expedition
 	/// packet is used first and compared exactly, so a packet key A against a wanted key B answers
 	/// false without any block lookup. Only when there is no packet key does it find the block,
@@ -1303,7 +1390,7 @@ internal static partial class LevelApplier
 			         " sameObject=" + sameObject +
 			         " -> " + identity + " (" + identityReason + ")";
 
-			return identity == WindowIdentity.Confirms;
+			return identity == WindowIdentity.Match;
 		}
 		catch (Exception ex)
 		{
@@ -1358,8 +1445,8 @@ internal static partial class LevelApplier
 			         ", wanted tier" + target.Tier + "/exp" + target.Index + "/layout" + target.LevelLayoutData +
 			         " -> " + identity + " (" + identityReason + ")";
 
-			readable = identity != WindowIdentity.Unknown;
-			return identity == WindowIdentity.Confirms;
+			readable = identity != WindowIdentity.Undecided;
+			return identity == WindowIdentity.Match;
 		}
 		catch (Exception ex)
 		{
@@ -1440,7 +1527,7 @@ internal static partial class LevelApplier
 			if (layer == null)
 			{
 				detail = "the main menu layer is unreadable this frame";
-				return PageSighting.Unknown;
+				return PageSighting.Unreadable;
 			}
 
 			eCM_MenuPage current = layer.m_currentPageEnum;
@@ -1453,10 +1540,10 @@ internal static partial class LevelApplier
 				case 8:
 				case 9:
 				case 14:
-					return PageSighting.OnRundown;
+					return PageSighting.Here;
 				case 0:
 				case 1:
-					return PageSighting.Unknown;
+					return PageSighting.Unreadable;
 				case 7:
 				case 10:
 				case 11:
@@ -1471,14 +1558,14 @@ internal static partial class LevelApplier
 				case 22:
 					return PageSighting.Elsewhere;
 				default:
-					return PageSighting.Unknown;
+					return PageSighting.Unreadable;
 			}
 		}
 		catch (Exception ex)
 		{
 			Plugin.WarnOnce("rundown-page", ex);
 			detail = "the menu page is unreadable: " + ex.GetType().Name;
-			return PageSighting.Unknown;
+			return PageSighting.Unreadable;
 		}
 	}
 

@@ -204,7 +204,7 @@ namespace SelroTra.RandomLevel
 
                 // A fresh build counts as Placed, so the next maintenance line is logged only when
                 // the watch reports a different action.
-                _lastAction = PlacementAction.Placed;
+                _lastAction = PlacementAction.Place;
                 // Build left the clone hidden; this applies the policy so the clone appears if the
                 // state allows it.
                 Entries.Apply(EntryPoint.Lobby);
@@ -230,7 +230,7 @@ namespace SelroTra.RandomLevel
             // The watch gets the anchor box, a neighbour signature, the Blocked flag and unscaled
             // time. Idle means nothing needs doing, and most frames end here.
             PlacementAction action = watch.Observe(itemInSpace, neighbours.Signature(), _entry.Blocked, UnityEngine.Time.unscaledTime);
-            if (action == PlacementAction.Idle)
+            if (action == PlacementAction.None)
             {
                 return;
             }
@@ -289,11 +289,11 @@ namespace SelroTra.RandomLevel
             // Both buttons are reduced to AnchorCandidate values and EntryAnchor.Pick chooses
             // between them. If the chosen slot's button is null, None is returned instead.
             AnchorSlot slot = EntryAnchor.Pick(StateOf(deploy), StateOf(ready));
-            if (slot == AnchorSlot.Deploy)
+            if (slot == AnchorSlot.Primary)
             {
                 anchor = deploy;
             }
-            else if (slot == AnchorSlot.Ready)
+            else if (slot == AnchorSlot.Secondary)
             {
                 anchor = ready;
             }
@@ -428,7 +428,7 @@ namespace SelroTra.RandomLevel
             // column, giving up after MaxSkippedColumns.
             SlotResult result = UiPlacement.TrySlotRight(
                 anchorBox, width, gap, 4f, rects,
-                MaxSkippedColumns, bounds, ref target, ref skipped);
+                MaxSkippedColumns, bounds, out target, out skipped);
 
             if (result == SlotResult.Placed)
             {

@@ -302,6 +302,13 @@ internal sealed class NativeEntry
         return pointer == ParentPointer;
     }
 
+    // Whether this clone was built from this very anchor item; an unreadable anchor never is.
+    internal bool IsAnchor(CM_Item anchor)
+    {
+        IntPtr pointer = SafeItemPointer(anchor);
+        return pointer != IntPtr.Zero && pointer == AnchorPointer;
+    }
+
     private void InvokePress()
     {
         try
@@ -435,6 +442,49 @@ internal sealed class NativeEntry
     {
         // Both pointers as 64-bit values; a missing or unreadable transform contributes 0.
         return new ScanScope(SafePointer(cloneParent).ToInt64(), SafePointer(pageHolder).ToInt64());
+    }
+
+    // The drawn items beside the clone, keyed by pointer, each with its box in the clone parent's
+    // space: every CM_Item child of cloneParent except own's item, the skipped item and the
+    // plugin's own names, at most NeighbourCap of them. Null when the parent cannot be read.
+    internal static NeighbourSnapshot Capture(NativeEntry own, Transform cloneParent, Transform pageHolder,
+        CM_Item skip, IReadOnlyList<string> ownNames)
+    {
+        if (cloneParent == null)
+        {
+            return null;
+        }
+
+        try
+        {
+            NeighbourSnapshot snapshot = new NeighbourSnapshot(ScopeFor(cloneParent, pageHolder));
+            IntPtr ownPointer = own == null ? IntPtr.Zero : SafeItemPointer(own.Item);
+            IntPtr skipPointer = SafeItemPointer(skip);
+            for (int i = 0; i < cloneParent.childCount && snapshot.Count < NeighbourCap; i++)
+            {
+                Transform child = cloneParent.GetChild(i);
+                CM_Item item = child == null ? null : child.GetComponent<CM_Item>();
+                if (item == null || !item.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+
+                IntPtr pointer = SafeItemPointer(item);
+                if (pointer == IntPtr.Zero || pointer == ownPointer || pointer == skipPointer || IsOwnName(item, ownNames))
+                {
+                    continue;
+                }
+
+                snapshot.Add(pointer.ToInt64(), BoxIn(item.RectTrans, cloneParent));
+            }
+
+            return snapshot;
+        }
+        catch (Exception ex)
+        {
+            Plugin.WarnOnce("entry-capture", ex);
+            return null;
+        }
     }
 
     // Whether the item is one of this plugin's own objects, read from its name.

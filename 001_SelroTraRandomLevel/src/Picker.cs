@@ -2,7 +2,7 @@
  * Moves one button press from a drawn level to a confirmed change: Press enters a re-entrancy gate
  * and runs PressCore, which refuses, starts a cold start, or builds a Pending press and runs the
  * first Step of the sector handshake. A press that holds stays in the shared _pending field, and
- * PollConfirmation re-runs Step every frame until it reaches Invoke or Draw, which call ApplyNow,
+ * PollConfirmation re-runs Step every frame until it reaches InvokeChange or InvokeIcon, which call ApplyNow,
  * or it gives up through Abandon. An applied preview selection outside a lobby moves into the
  * shared _hosting field, which PollHosting advances each frame through AdvanceHosting and
  * HostPolicy. At most one of these is in flight, since PressCore refuses while either field is set
@@ -347,8 +347,8 @@ internal static class Picker
                 Plugin.LogInfo($"press abandoned ({point}): {why} (game untouched, level requeued){detail}");
                 return "分区未就绪";
             }
-            // Invoke or Draw means the level can be handed over on this frame.
-            if (action is SectorAction.Invoke or SectorAction.Draw)
+            // InvokeChange or InvokeIcon means the level can be handed over on this frame.
+            if (action is SectorAction.InvokeChange or SectorAction.InvokeIcon)
             {
                 // Re-verify against the sector budget before the game is touched.
                 if (!SectorFlowPolicy.MayInvoke(action, Now() - pending.Started, SectorBudgetSeconds, out var latest))
@@ -377,7 +377,7 @@ internal static class Picker
 
         // Any other action leaves _pending in place for PollConfirmation. The caption is stored on
         // the press as well as returned.
-        pending.WaitingCaption = action == SectorAction.Switch ? "正在切换分区…" : "正在准备关卡…";
+        pending.WaitingCaption = action == SectorAction.InvokeSector ? "正在切换分区…" : "正在准备关卡…";
         return pending.WaitingCaption;
     }
 
@@ -477,7 +477,7 @@ internal static class Picker
     /// </summary>
     static SectorAction Step(Pending pending, out string reason)
     {
-        // Each branch below overwrites the reason; Decide can extend it through ref.
+        // Each branch below overwrites the reason.
         reason = string.Empty;
 
         EntryState state;
@@ -517,18 +517,18 @@ internal static class Picker
                 pending.RequestedSector, pending.StartedSector,
                 false, Now() - pending.Started, SectorBudgetSeconds, allowedOnArrival, lobbyChanged);
 
-            var settledAction = SectorFlowPolicy.Decide(settled, ref reason);
-            // Switch never comes back out of Step: it is turned into InvokeRing's Hold or Abandon.
-            if (settledAction == SectorAction.Switch) return InvokeRing(pending, settled, pageSector, pageEvidence, out reason);
+            var settledAction = SectorFlowPolicy.Decide(settled, out reason);
+            // InvokeSector never comes back out of Step: it is turned into InvokeRing's WaitSector or Abandon.
+            if (settledAction == SectorAction.InvokeSector) return InvokeRing(pending, settled, pageSector, pageEvidence, out reason);
             // Once the page stands on the target sector, the rundown block must match as well,
             // because the level rows are read from that block.
-            if (settledAction == SectorAction.Hold && SectorFlowPolicy.SameSector(pageSector, pending.TargetSector))
+            if (settledAction == SectorAction.WaitSector && SectorFlowPolicy.SameSector(pageSector, pending.TargetSector))
             {
                 var block = LevelSource.PageBlockKey(out var blockEvidence);
                 if (!SectorFlowPolicy.SameSector(block, pending.TargetSector))
                 {
                     reason = $"waiting for the page to place the '{pending.TargetSector}' rundown block ({blockEvidence})";
-                    return SectorAction.Hold;
+                    return SectorAction.WaitSector;
                 }
                 // The block key, which matched the target sector, is the sector that the draw
                 // searches.
@@ -547,8 +547,8 @@ internal static class Picker
             pending.RequestedSector, pending.StartedSector,
             alreadyDrawn, Now() - pending.Started, SectorBudgetSeconds, allowedOnArrival, lobbyChanged);
 
-        var action = SectorFlowPolicy.Decide(progress, ref reason);
-        if (action == SectorAction.Switch) return InvokeRing(pending, progress, pageSector, pageEvidence, out reason);
+        var action = SectorFlowPolicy.Decide(progress, out reason);
+        if (action == SectorAction.InvokeSector) return InvokeRing(pending, progress, pageSector, pageEvidence, out reason);
         return action;
     }
 
@@ -567,7 +567,7 @@ internal static class Picker
 
         // The budget is checked before every attempt to select a sector, so a slow page ends in an
         // abandon rather than a late switch.
-        if (!SectorFlowPolicy.MayInvoke(SectorAction.Switch, progress.Elapsed, progress.Budget, out var refusal))
+        if (!SectorFlowPolicy.MayInvoke(SectorAction.InvokeSector, progress.Elapsed, progress.Budget, out var refusal))
         {
             reason = refusal;
             return SectorAction.Abandon;
@@ -580,7 +580,7 @@ internal static class Picker
             pending.RequestedSector = pending.TargetSector;
             Plugin.LogInfo($"press step ({pending.Point}): {route} [target={targetLabel} page={Describe(pageSector, pageEvidence)}]");
             reason = "waiting for the game to show the target sector";
-            return SectorAction.Hold;
+            return SectorAction.WaitSector;
         }
 
         // Open the page's own sector selection stage once; afterwards wait inside the same budget.
@@ -589,19 +589,19 @@ internal static class Picker
             pending.OpenedSelection = true;
             Plugin.LogInfo($"press step ({pending.Point}): {route}; {opened} [target={targetLabel} page={Describe(pageSector, pageEvidence)}]");
             reason = "opening the page's own sector selection stage";
-            return SectorAction.Hold;
+            return SectorAction.WaitSector;
         }
 
         // After the stage has been opened, the press keeps holding only while the budget lasts.
         if (pending.OpenedSelection)
         {
-            if (!SectorFlowPolicy.MayInvoke(SectorAction.Switch, progress.Elapsed, progress.Budget, out var waiting))
+            if (!SectorFlowPolicy.MayInvoke(SectorAction.InvokeSector, progress.Elapsed, progress.Budget, out var waiting))
             {
                 reason = waiting;
                 return SectorAction.Abandon;
             }
             reason = "waiting for the page to draw the sector rings";
-            return SectorAction.Hold;
+            return SectorAction.WaitSector;
         }
 
         // Neither a direct selection nor the selection stage worked, so the route text becomes the
@@ -651,7 +651,7 @@ internal static class Picker
         {
             // The rows can arrive a moment after the block itself; check again next frame.
             reason = $"the '{sector}' rundown block is on the page but its rows are not readable yet [{freshSource}]";
-            return SectorAction.Hold;
+            return SectorAction.WaitSector;
         }
 
         var freshRings = LevelSource.Candidates(freshSectors);
@@ -700,7 +700,7 @@ internal static class Picker
         // The next frame's Step takes the normal path and checks whether the target's icon is
         // drawn.
         reason = "waiting for the target's expedition icon";
-        return SectorAction.Hold;
+        return SectorAction.WaitSector;
     }
 
     static string Describe(string? sector, string evidence)
@@ -847,8 +847,8 @@ internal static class Picker
             var action = Step(pending, out var reason);
             var tail = $" pool={pending.Pool} remaining={Bag.Remaining} source=[{pending.Source}]";
 
-            if (action == SectorAction.Hold) return;
-            if (action is SectorAction.Invoke or SectorAction.Draw)
+            if (action == SectorAction.WaitSector) return;
+            if (action is SectorAction.InvokeChange or SectorAction.InvokeIcon)
             {
                 // As in PressCore, the budget is checked once more right before the game is
                 // touched.
@@ -1040,7 +1040,7 @@ internal static class Picker
             // holds, and whether the state and room reads succeeded.
             var verdict = HostPolicy.Decide(new HostFacts(true, inLobby, isMaster, active, shown,
                 hosting.RoomId, roomNow, Now() <= hosting.LobbyDeadline, hosting.HostConfirmed,
-                lobbyRead && masterRead, roomRead), ref hostReason);
+                lobbyRead && masterRead, roomRead), out hostReason);
 
             var roomDesc = hosting.RoomId != 0UL ? hosting.RoomId.ToString() : "<no room id>";
             // For example, a frame with lobby flag true, master unread and no room gives
@@ -1052,22 +1052,22 @@ internal static class Picker
 
             switch (verdict)
             {
-                case HostVerdict.Confirmed:
+                case HostVerdict.Created:
                     FinishHosting(hosting,
                         $"the game reports this player as the lobby host of room {roomDesc} and is on the loadout page ({activeDetail}; {pageDetail}; {reads})");
                     return "已创建大厅";
 
-                case HostVerdict.RoomLost:
+                case HostVerdict.RoomGone:
                     FinishHosting(hosting,
                         $"the room this press produced ({roomDesc}) is gone: {hostReason} ({roomWhy}; {reads}); no room is claimed");
                     return "已选择；未创建大厅";
 
-                case HostVerdict.NothingPending:
+                case HostVerdict.NotHost:
                     FinishHosting(hosting, $"no room of this press: {hostReason} (room {roomDesc}; {roomWhy}; {reads})");
                     return "已选择；未创建大厅";
 
                 // Waiting is the only verdict that keeps the wait alive.
-                case HostVerdict.Waiting:
+                case HostVerdict.WaitForRoom:
                     return "正在创建大厅…";
 
                 // Every diagnostic verdict ends the wait. Its log text comes from HostTimeout, and
@@ -1076,9 +1076,9 @@ internal static class Picker
                 default:
                     FinishHosting(hosting, HostTimeout(verdict,
                         hostReason, roomDesc, roomWhy, activeDetail, pageDetail, reads));
-                    if (verdict == HostVerdict.ChallengeWithoutPage) return "已建房；未进装备页";
-                    if (verdict == HostVerdict.ChallengeTimeout) return "已建房（超时确认）";
-                    if (verdict is HostVerdict.AdmissionStale or HostVerdict.StateUnresolved)
+                    if (verdict == HostVerdict.LateLoadoutMissing) return "已建房；未进装备页";
+                    if (verdict == HostVerdict.LateAfterDeadline) return "已建房（超时确认）";
+                    if (verdict is HostVerdict.LateNoRoomId or HostVerdict.LateUnreadable)
                         return "已选择；未确认建房";
                     return "已选择；未创建大厅";
             }
@@ -1145,9 +1145,9 @@ internal static class Picker
 
         var sighting = LevelApplier.RundownPage(out var pageWhy);
         // A page reported as shown but with no readable window is downgraded to Unknown.
-        CM_ExpeditionWindow? window = sighting == PageSighting.Shown ? LevelApplier.Window() : null;
-        if (sighting == PageSighting.Shown && window == null)
-            sighting = PageSighting.Unknown;
+        CM_ExpeditionWindow? window = sighting == PageSighting.Here ? LevelApplier.Window() : null;
+        if (sighting == PageSighting.Here && window == null)
+            sighting = PageSighting.Unreadable;
 
         // PageGracePolicy decides from the sighting and how long the page has been unknown; a page
         // is not declared gone on a single unknown frame.
@@ -1157,7 +1157,7 @@ internal static class Picker
             return true;
         }
 
-        if (sighting == PageSighting.Unknown)
+        if (sighting == PageSighting.Unreadable)
         {
             // The unknown timer starts only once, with 0 meaning it is not running. For example,
             // unknown frames at t=10 and t=10.5 both keep 10 as the start.
@@ -1186,15 +1186,15 @@ internal static class Picker
         var budget = LobbyNewDeadlineSeconds.ToString("0");
         switch (verdict)
         {
-            case HostVerdict.AdmissionStale:
+            case HostVerdict.LateNoRoomId:
                 return $"{reason} within {budget}s of the single host-button press ({roomWhy}; {host}); no room is claimed";
-            case HostVerdict.StateUnresolved:
+            case HostVerdict.LateUnreadable:
                 return $"the lobby/host state could not be read within {budget}s of the single host-button press ({roomWhy}; {host}); no room is claimed and no leave is reported";
-            case HostVerdict.HostNotConfirmed:
+            case HostVerdict.LateNeverHosted:
                 return $"room {room} was readable, but this player was never reported as its host within {budget}s of the single host-button press ({roomWhy}; {host})";
-            case HostVerdict.ChallengeTimeout:
+            case HostVerdict.LateAfterDeadline:
                 return $"room {room}, this level and the native loadout page were first read together on a frame after the {budget}s budget ({host}; {active}; {page})";
-            case HostVerdict.WrongExpedition:
+            case HostVerdict.LateTargetMismatch:
                 return $"room {room} exists, but its active expedition is not this level within {budget}s ({active}; {host})";
             default:
                 return $"room {room} and this level were confirmed, but the native loadout page was not reached within {budget}s ({active}; {page}; {host})";

@@ -53,7 +53,7 @@ internal static partial class RundownEntry
     /// </summary>
     private static readonly Slot SelectSlot = new()
     {
-        Point = EntryPoint.MenuSelect,
+        Point = EntryPoint.RundownSelect,
         EntryName = SelectEntryName,
         LogLabel = "rundown-select",
         Watch = new PlacementWatch(0.5f),
@@ -61,7 +61,7 @@ internal static partial class RundownEntry
 
     private static readonly Slot MatchmakeSlot = new()
     {
-        Point = EntryPoint.MenuMatchmake,
+        Point = EntryPoint.RundownMatchmake,
         EntryName = MatchmakeEntryName,
         LogLabel = "rundown-matchmake",
         Watch = new PlacementWatch(0.5f),
@@ -112,8 +112,8 @@ internal static partial class RundownEntry
     internal static NativeEntry Current(EntryPoint point) => SlotFor(point)?.Entry;
 
     private static Slot SlotFor(EntryPoint point) =>
-        point == EntryPoint.MenuSelect ? SelectSlot
-        : point == EntryPoint.MenuMatchmake ? MatchmakeSlot
+        point == EntryPoint.RundownSelect ? SelectSlot
+        : point == EntryPoint.RundownMatchmake ? MatchmakeSlot
         : null;
 
     /// <summary>
@@ -192,8 +192,8 @@ internal static partial class RundownEntry
     // down whenever both carry an entry.
     internal static void Maintain()
     {
-        var rundownOn = Plugin.Switches.Wants(EntryPoint.MenuSelect);
-        var matchmakeOn = Plugin.Switches.Wants(EntryPoint.MenuMatchmake);
+        var rundownOn = Plugin.Switches.Wants(EntryPoint.RundownSelect);
+        var matchmakeOn = Plugin.Switches.Wants(EntryPoint.RundownMatchmake);
         // With both switches off, both clones are torn down even when the page is not ready.
         if (!rundownOn && !matchmakeOn)
         {
@@ -313,6 +313,13 @@ internal static partial class RundownEntry
     }
 
     private static bool Wanted(Slot slot) => Plugin.Switches.Wants(slot.Point);
+
+    // Whether both slots resolve to the same native row right now.
+    private static bool SameAnchorAs(Slot a, Slot b)
+    {
+        var first = NativeEntry.SafeItemPointer(AnchorOf(a, out _));
+        return first != IntPtr.Zero && first == NativeEntry.SafeItemPointer(AnchorOf(b, out _));
+    }
 
     private static Slot LiveSlot()
     {
@@ -451,7 +458,7 @@ internal static partial class RundownEntry
             slot.Watch.Forget();
             if (!Build(slot, anchor, which)) return;
             // Recorded so that a later Placed action from the watch is not logged as a change.
-            slot.LastAction = PlacementAction.Placed;
+            slot.LastAction = PlacementAction.Place;
             Entries.Apply(slot.Point);
             return;
         }
@@ -521,7 +528,7 @@ internal static partial class RundownEntry
         which = "none";
         if (_page == null || _page.WasCollected) return null;
         // Any point other than MenuSelect uses the matchmake candidate order.
-        var candidates = slot.Point == EntryPoint.MenuSelect ? SelectAnchorCandidates : MatchmakeAnchorCandidates;
+        var candidates = slot.Point == EntryPoint.RundownSelect ? SelectAnchorCandidates : MatchmakeAnchorCandidates;
         // Accumulates one "name=state" pair per candidate tried, for example
         // "m_selectRundownButton=missing, m_matchmakeAllButton=drawn[...]".
         var seen = string.Empty;
@@ -870,7 +877,7 @@ internal static partial class RundownEntry
     private static string AnchorField(Slot slot)
     {
         // For the report only; it ignores any fallback row AnchorOf may have chosen.
-        return slot.Point == EntryPoint.MenuSelect ? "m_selectRundownButton" : "m_matchmakeAllButton";
+        return slot.Point == EntryPoint.RundownSelect ? "m_selectRundownButton" : "m_matchmakeAllButton";
     }
 
     private static CM_Item TutorialAnchor()

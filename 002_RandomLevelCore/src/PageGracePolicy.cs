@@ -1,6 +1,6 @@
 /*
  * Decides whether the page that owns a transient marker counts as gone, from how the page was last
- * sighted. Elsewhere removes the marker at once and OnPage keeps it. Any other sighting is treated
+ * sighted. Elsewhere removes the marker at once and Here keeps it. Any other sighting is treated
  * as unreadable and removes the marker only once the unreadable stretch reaches the grace.
  */
 namespace RandomLevel.Core;
@@ -30,7 +30,7 @@ public static class PageGracePolicy
             return true;
         }
 
-        if (sighting == PageSighting.OnPage)
+        if (sighting == PageSighting.Here)
         {
             reason = string.Empty;
             return false;
