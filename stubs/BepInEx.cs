@@ -155,7 +155,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal override string GetSerialized() => Convert.ToString(_value, CultureInfo.InvariantCulture);
+        internal override string GetSerialized() => ConfigFile.Write(_value);
     }
 
     /// <summary>One plug-in's .cfg file: sections of "key = value" lines with "#" comments.</summary>
@@ -222,7 +222,7 @@ namespace BepInEx.Configuration
                     if (entry.Section != section) continue;
                     text.AppendLine().AppendLine("## " + entry.Description.Description);
                     text.AppendLine("# Setting type: " + entry.DefaultValue.GetType().Name);
-                    text.AppendLine("# Default value: " + Convert.ToString(entry.DefaultValue, CultureInfo.InvariantCulture));
+                    text.AppendLine("# Default value: " + Write(entry.DefaultValue));
                     if (entry.Description.AcceptableValues != null)
                     {
                         text.AppendLine("# Acceptable values: " + entry.Description.AcceptableValues.Describe());
@@ -233,6 +233,9 @@ namespace BepInEx.Configuration
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             File.WriteAllText(_path, text.ToString());
         }
+
+        internal static string Write(object value) =>
+            value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         private void ReadFile()
         {

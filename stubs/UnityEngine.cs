@@ -450,14 +450,11 @@ namespace UnityEngine
             PendingDestroy.Clear();
         }
 
-        /// <summary>Starts a new session: no objects, frame 0, time 0.</summary>
+        /// <summary>Starts a new game: no objects. Time goes on, as it does within one process.</summary>
         public static void Reset()
         {
             Behaviours.Clear();
             PendingDestroy.Clear();
-            Time.frameCount = 0;
-            Time.unscaledTime = 0f;
-            Time.realtimeSinceStartup = 0f;
         }
 
         private static MethodInfo UpdateOf(Type type)

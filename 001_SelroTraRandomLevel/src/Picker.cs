@@ -858,7 +858,7 @@ internal static class Picker
                     return;
                 }
                 Plugin.LogInfo($"press step ({pending.Point}): {reason} [{(pending.Target is null ? pending.TargetSector ?? "<cold start>" : pending.Target.ShortLabel)}]");
-                ApplyNow(pending, tail);
+                Flash(pending.Point, ApplyNow(pending, tail));
                 return;
             }
 
