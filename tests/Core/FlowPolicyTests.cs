@@ -12,7 +12,7 @@ public class FlowPolicyTests
     [InlineData("XH", "C", "C", "", "C", 0f, SectorAction.Abandon, SectorFlowPolicy.ReasonSwitchOff)]
     [InlineData("HLI", "C", "C", "", "C", 0f, SectorAction.Abandon, SectorFlowPolicy.ReasonHostChanged)]
     [InlineData("I", "C", "B", "C", "A", 99f, SectorAction.InvokeIcon, SectorFlowPolicy.ReasonReadyPreview)]
-    [InlineData("L", "C", "B", "C", "A", 99f, SectorAction.InvokeChange, SectorFlowPolicy.ReasonReadyChange)]
+    [InlineData("LI", "C", "B", "C", "A", 99f, SectorAction.InvokeChange, SectorFlowPolicy.ReasonReadyChange)]
     [InlineData("", "C", "B", "C", "A", 1f, SectorAction.Abandon, SectorFlowPolicy.ReasonManualSector)]
     [InlineData("", "C", "B", "C", "", 1f, SectorAction.Abandon, SectorFlowPolicy.ReasonManualSector)]
     [InlineData("", "C", "A", "C", "A", 8f, SectorAction.WaitSector, SectorFlowPolicy.ReasonWaitingSector)]
