@@ -173,8 +173,6 @@ namespace BepInEx.Configuration
             ReadFile();
         }
 
-        public string ConfigFilePath => _path;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 

@@ -149,13 +149,11 @@ namespace CellMenu
         internal iCellMenuCursorItem[] CursorTable = new iCellMenuCursorItem[0];
         internal bool IsSetup;
 
+        /// <summary>The page's per-frame work; the stand-in pages have none of their own.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
-            FramesShown++;
         }
-
-        internal int FramesShown;
 
         public void UpdateCellMenuCursorItems()
         {
@@ -263,10 +261,10 @@ namespace CellMenu
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetPageActive(bool active) => gameObject.SetActive(active);
 
+        /// <summary>The stand-in screen keeps one resolution, so the page has nothing to lay out again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnResolutionChange()
         {
-            FramesShown = 0;
         }
 
         /// <summary>The sector selection stage: the rings are drawn, the map is not.</summary>
@@ -333,10 +331,10 @@ namespace CellMenu
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetPageActive(bool active) => gameObject.SetActive(active);
 
+        /// <summary>The stand-in screen keeps one resolution, so the page has nothing to lay out again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnResolutionChange()
         {
-            FramesShown = 0;
         }
     }
 }

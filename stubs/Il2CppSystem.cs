@@ -116,8 +116,6 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items =
             new System.Collections.Generic.Dictionary<TKey, TValue>();
 
-        public int Count => _items.Count;
-
         public TValue this[TKey key]
         {
             get => _items[key];

@@ -28,8 +28,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new Vector2(0f, 0f);
-
-        public override string ToString() => "(" + x.ToString("0.##") + ", " + y.ToString("0.##") + ")";
     }
 
     public struct Vector3
@@ -131,8 +129,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other is null && Destroyed;
 
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
