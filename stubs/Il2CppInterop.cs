@@ -20,7 +20,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         protected Il2CppObjectBase(IntPtr pointer)
         {
-            Pointer = pointer == IntPtr.Zero ? NewPointer() : pointer;
+            Pointer = pointer;
         }
 
         /// <summary>The address of the native object; wrappers of one object share it.</summary>

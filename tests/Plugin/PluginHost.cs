@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using BepInEx;
 using CellMenu;
-using SelroTra.RandomLevel;
 using UnityEngine;
 using Xunit;
 
