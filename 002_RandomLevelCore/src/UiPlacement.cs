@@ -219,7 +219,7 @@ namespace RandomLevel.Core
         /// <summary>
         /// Tries at most maxSlots slots one pitch apart under the anchor, and always at least one.
         /// A free slot is clamped vertically into the bounds, and it is placed only if its top
-        /// stays below the anchor's top and it is still free. skipped counts every slot passed
+        /// stays at or below the anchor's bottom and it is still free. skipped counts every slot passed
         /// over, both blocked ones and ones rejected after clamping.
         /// </summary>
         public static SlotResult TrySlotBelow(
@@ -250,7 +250,7 @@ namespace RandomLevel.Core
                     Box clamped = ClampInto(candidate, bounds);
                     // Slots run under the anchor, so a box clamped back up onto it is no slot
                     // at all: the anchor belongs to the caller and is never overwritten.
-                    if (clamped.Top <= anchor.Top - 0.001f && Fits(clamped, obstacles, padding))
+                    if (clamped.Top <= anchor.Bottom + 0.001f && Fits(clamped, obstacles, padding))
                     {
                         placed = clamped;
                         return SlotResult.Placed;

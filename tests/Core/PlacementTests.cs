@@ -48,6 +48,23 @@ public class PlacementTests
         Assert.Equal((SlotResult.Placed, Up1, 0, 1), Near(1, 1, new Box(0, 121, 200, 180)));
     }
 
+    [Fact]
+    public void BelowRefusesASlotThatTheBoundsClampBackOverTheAnchor()
+    {
+        // Anchor 100..140, pitch 60: the first slot is 40..80, the next -20..20.
+        Box Below(Box bounds, out int skipped)
+        {
+            UiPlacement.TrySlotBelow(Anchor, 60, 0f, null, 2, bounds, out Box placed, out skipped);
+            return placed;
+        }
+
+        Assert.Equal(new Box(0, 60, 100, 100), Below(new Box(0, 60, 200, 300), out int skipped));
+        Assert.Equal(0, skipped);
+        // Bounds from 90 up clamp every slot to 90..130, over most of the anchor.
+        Assert.Equal(default(Box), Below(new Box(0, 90, 200, 300), out skipped));
+        Assert.Equal(2, skipped);
+    }
+
     private static (SlotResult, Box, int) Right(int maxSlots, Box bounds, params Box[] obstacles)
     {
         // Anchor 0..100 wide; slots are 50 wide one gap of 10 apart: 110..160, 170..220, ...
