@@ -28,7 +28,7 @@ namespace SelroTra.RandomLevel
     /// transitions. Fully reversible via <see cref="Unload"/>.
     ///
     /// Hot reload: the plugin watches its own config file for external saves and applies
-    /// them on the next main-thread frame.
+    /// them on the first main-thread frame 250 ms after the save.
     /// </summary>
     [BepInPlugin("SelroTra.RandomLevel", "Random Level", "1.0.4")]
     public sealed class Plugin : BasePlugin
@@ -611,13 +611,15 @@ namespace SelroTra.RandomLevel
         }
 
         /// <summary>
-        /// Every change type, including Deleted, leads to the same reload. The 250 ms window in
-        /// ApplyConfigFromDisk merges the burst that one save produces.
+        /// Every change type, including Deleted, leads to the same reload, queued 250 ms after the
+        /// event. The 250 ms window in ApplyConfigFromDisk merges the burst that one save produces:
+        /// a call it drops comes from an event older than the reload that passed, which already
+        /// read that event's write.
         /// </summary>
         private void OnConfigFileTouched(object sender, FileSystemEventArgs args)
         {
             // FileSystemWatcher callback runs on a worker thread: queue only, never touch Unity.
-            RunOnMainThread(() => ApplyConfigFromDisk("file watcher: " + args.ChangeType));
+            System.Threading.Tasks.Task.Delay(250).ContinueWith(_ => RunOnMainThread(() => ApplyConfigFromDisk("file watcher: " + args.ChangeType)));
         }
 
         /// <summary>Queue an action for the main thread (safe from any thread).</summary>
