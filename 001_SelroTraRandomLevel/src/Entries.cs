@@ -271,7 +271,19 @@ namespace SelroTra.RandomLevel
                 return;
             }
 
-            EntryState state = GameStateProbe.Read();
+            // An unreadable state gets the same fallback as Refresh, so the press is refused with
+            // a hint instead of failing.
+            EntryState state;
+            try
+            {
+                state = GameStateProbe.Read();
+            }
+            catch (Exception ex)
+            {
+                Plugin.WarnOnce("entries-state", ex);
+                state = new EntryState(GamePhase.Other, false, false, true);
+            }
+
             string reason;
             // On refusal the clone flashes a hint chosen from the state, and a full Refresh runs
             // at once so the shown buttons catch up with the policy.
