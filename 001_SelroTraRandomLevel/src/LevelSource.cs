@@ -1129,13 +1129,13 @@ internal static class LevelSource
             if (row == null) continue;
             tally.Rows++;
             bool knownNative;
-            // Unlock precedence per row: the pointer match first, then the verified index, then
-            // progression, and locked when none applies.
+            // Unlock precedence per row: the pointer match first, then the verified native index
+            // (the row's index plus the bias), then progression, and locked when none applies.
             if (pointerUnlock.TryGetValue(row.Pointer, out var byPointer))
             {
                 knownNative = byPointer;
             }
-            else if (unlocked.TryGetValue(i, out var byIndex))
+            else if (unlocked.TryGetValue(i + bias, out var byIndex))
             {
                 knownNative = byIndex;
             }
