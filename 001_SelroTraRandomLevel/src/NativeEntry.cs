@@ -189,7 +189,7 @@ internal sealed class NativeEntry
             {
                 if (collider != null)
                 {
-                    collider.enabled = ReferenceEquals(collider, hit);
+                    collider.enabled = collider.Pointer == hit.Pointer;
                 }
             }
 

@@ -141,7 +141,7 @@ internal static partial class RundownEntry
     internal static void Relayout(CM_PageRundown_New page)
     {
         // Layout events from any page other than the attached instance are ignored.
-        if (page == null || !ReferenceEquals(page, _page)) return;
+        if (page == null || _page == null || page.Pointer != _page.Pointer) return;
         Maintain();
     }
 
