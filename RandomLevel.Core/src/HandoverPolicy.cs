@@ -23,7 +23,7 @@ public readonly struct HandoverFacts
 }
 
 /// <summary>
-/// Whether a detach of one entry point's widget should move the elevator button to the
+/// Whether a detach of one entry point's widget should move the button to the
 /// other entry point, and when it must not.
 ///
 /// The button only moves when its owner did not place it, the other slot is wanted,
@@ -32,7 +32,7 @@ public readonly struct HandoverFacts
 public static class OwnerHandoverPolicy
 {
     public const string ReasonOwnerPlaced = "the owner placed its entry";
-    public const string ReasonOwnerWanted = "the owner's switch is off or the other slot is not wanted";
+    public const string ReasonOtherNotWanted = "the owner's switch is off or the other slot is not wanted";
     public const string ReasonSameAnchor = "both slots resolve to the same native row";
     public const string ReasonOtherBlocked = "the other slot has no legal row either";
     public const string ReasonHandOver = "the other slot has a legal row on a different anchor";
@@ -51,7 +51,7 @@ public static class OwnerHandoverPolicy
         }
         if (!facts.OtherWanted)
         {
-            reason = ReasonOwnerWanted;
+            reason = ReasonOtherNotWanted;
             return false;
         }
         if (!facts.DifferentAnchor)

@@ -7,7 +7,7 @@
  */
 namespace RandomLevel.Core;
 
-/// <summary>The first moment the editor had every fact about this session at once.</summary>
+/// <summary>The facts about this session, read together at one moment.</summary>
 /// <remarks>
 /// <para>
 /// <see cref="HostConfirmed"/> is the session's own evidence that this player hosted

@@ -75,12 +75,12 @@ public sealed class NeighbourSnapshot
     public string Signature()
     {
         var parts = new List<string>(_boxes.Count);
-        foreach (KeyValuePair<long, Box> holder in _boxes)
+        foreach (KeyValuePair<long, Box> entry in _boxes)
         {
-            Box box = holder.Value;
+            Box box = entry.Value;
             // Key 255 is written as "FF". Coordinates that round to the same tenth, such as 1.04
             // and 0.96, give the same text.
-            parts.Add(holder.Key.ToString("X") + "@" +
+            parts.Add(entry.Key.ToString("X") + "@" +
                       Round(box.Left) + "," + Round(box.Bottom) + "," +
                       Round(box.Right) + "," + Round(box.Top));
         }

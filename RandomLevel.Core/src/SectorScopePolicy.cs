@@ -96,14 +96,14 @@ public static class SectorScopePolicy
     {
         // Whether any keyed candidate is usable decides the All-mode verdict and whether the
         // fallbacks below can succeed.
-        bool any = false;
+        bool anyUsable = false;
         if (candidates != null)
         {
             for (int i = 0; i < candidates.Count; i++)
             {
                 if (candidates[i] != null && candidates[i].Usable)
                 {
-                    any = true;
+                    anyUsable = true;
                     break;
                 }
             }
@@ -115,8 +115,8 @@ public static class SectorScopePolicy
             return new SectorResolution(
                 PoolScope.All,
                 null,
-                any ? ReasonAll : ReasonNone,
-                any);
+                anyUsable ? ReasonAll : ReasonNone,
+                anyUsable);
         }
 
         if (!string.IsNullOrEmpty(explicitKey))
@@ -137,7 +137,7 @@ public static class SectorScopePolicy
 
         // Without an explicit key and with no usable candidate, the last-trusted key is not
         // consulted at all.
-        if (!any)
+        if (!anyUsable)
         {
             return new SectorResolution(PoolScope.Single, null, ReasonNone, false);
         }

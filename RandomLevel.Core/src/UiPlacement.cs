@@ -609,13 +609,13 @@ namespace RandomLevel.Core
         {
             if (!box.IsUsable || !bounds.IsUsable) return box;
             if (box.Height > bounds.Height) return box;
-            // bottom holds the box's new top edge. It is capped at bounds.Top, then raised so the
+            // top is the box's new top edge. It is capped at bounds.Top, then raised so the
             // box's bottom stays on or above bounds.Bottom; e.g. bounds 0..400 and box 380..440
             // give 340..400.
-            float bottom = box.Top;
-            if (bottom > bounds.Top) bottom = bounds.Top;
-            if (bottom - box.Height < bounds.Bottom) bottom = bounds.Bottom + box.Height;
-            return new Box(box.Left, bottom - box.Height, box.Right, bottom);
+            float top = box.Top;
+            if (top > bounds.Top) top = bounds.Top;
+            if (top - box.Height < bounds.Bottom) top = bounds.Bottom + box.Height;
+            return new Box(box.Left, top - box.Height, box.Right, top);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Judges whether an open editor window still shows a pass's target. WindowFacts carries the two
+ * Judges whether an open expedition window still shows a pass's target. WindowFacts carries the two
  * rundown keys and three comparisons worked out by the caller, and from them derives whether each
  * key was read and whether both agree. WindowIdentityPolicy.Decide then checks place first, then a
  * key conflict, then object or layout, and returns a WindowIdentity with one of its reason
@@ -10,7 +10,7 @@ using System;
 namespace RandomLevel.Core
 {
     /// <summary>
-    /// What is known about an open editor window compared with the target of a pass.
+    /// What is known about an open expedition window compared with the target of a pass.
     /// </summary>
     public readonly struct WindowFacts
     {
@@ -54,7 +54,7 @@ namespace RandomLevel.Core
     }
 
     /// <summary>
-    /// Whether a window that already holds the editor is still showing the target of a pass.
+    /// Whether an open expedition window is still showing the target of a pass.
     ///
     ///   1. Same place — the window is on the target's tier and index, or it is a mismatch.
     ///   2. The rundown keys must not disagree when both are read.

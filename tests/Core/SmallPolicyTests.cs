@@ -53,7 +53,7 @@ public class SmallPolicyTests
 
     [Theory]
     [InlineData(true, true, true, true, false, OwnerHandoverPolicy.ReasonOwnerPlaced)]
-    [InlineData(false, false, false, false, false, OwnerHandoverPolicy.ReasonOwnerWanted)]
+    [InlineData(false, false, false, false, false, OwnerHandoverPolicy.ReasonOtherNotWanted)]
     [InlineData(false, true, false, false, false, OwnerHandoverPolicy.ReasonSameAnchor)]
     [InlineData(false, true, true, false, false, OwnerHandoverPolicy.ReasonOtherBlocked)]
     [InlineData(false, true, true, true, true, OwnerHandoverPolicy.ReasonHandOver)]
