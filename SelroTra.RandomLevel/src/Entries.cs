@@ -162,9 +162,9 @@ namespace SelroTra.RandomLevel
             for (int i = 0; i < EntrySwitches.All.Length; i++)
             {
                 EntryPoint point = EntrySwitches.All[i];
-                EntryDecision d = EntryPolicy.Decide(point, state);
+                EntryDecision decision = EntryPolicy.Decide(point, state);
                 if (text.Length > 0) text += " ";
-                text += Short(point) + "[" + d.Visible + (d.Clickable ? ": " : "/locked: ") + d.Reason + "]";
+                text += Short(point) + "[" + decision.Visible + (decision.Clickable ? ": " : "/locked: ") + decision.Reason + "]";
             }
 
             return text;
@@ -290,7 +290,7 @@ namespace SelroTra.RandomLevel
             if (!EntryPolicy.MayPress(point, state, out reason))
             {
                 Plugin.LogInfo("press ignored (" + point + "): " + reason + " [" + state + "]");
-                entry.Flash(HintFor(state, reason), 3f);
+                entry.Flash(HintFor(state, reason), EntryFeedback.DefaultSeconds);
                 Refresh();
                 return;
             }
@@ -300,7 +300,7 @@ namespace SelroTra.RandomLevel
             Picker.Press(point, out hint);
             if (!string.IsNullOrEmpty(hint))
             {
-                entry.Flash(hint, 3f);
+                entry.Flash(hint, EntryFeedback.DefaultSeconds);
             }
         }
 

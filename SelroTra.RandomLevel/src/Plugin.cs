@@ -30,7 +30,7 @@ namespace SelroTra.RandomLevel
     /// Hot reload: the plugin watches its own config file for external saves and applies
     /// them on the first main-thread frame 250 ms after the save.
     /// </summary>
-    [BepInPlugin("SelroTra.RandomLevel", "Random Level", "1.0.4")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     public sealed class Plugin : BasePlugin
     {
         /// <summary>
@@ -218,7 +218,7 @@ namespace SelroTra.RandomLevel
             StartConfigWatcher();
             // The last part of the message is the ConfigPath text; the watcher itself is set up in
             // StartConfigWatcher.
-            Log.LogInfo("Random Level 1.0.4 loaded; config="
+            Log.LogInfo(PluginInfo.Name + " " + PluginInfo.Version + " loaded; config="
                 + ConfigPath + " history=" + HistoryPath
                 + " label='" + ButtonLabel.Value + "' switches[" + Switches + "]"
                 + " (legacy SettingsButtonEnabled=" + SettingsButtonEnabled.Value
@@ -244,33 +244,29 @@ namespace SelroTra.RandomLevel
             {
                 StopConfigWatcher();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             try
             {
                 UnsubscribeStateChanged();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             try
             {
                 Pump.Uninstall();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             try
             {
                 _harmony?.UnpatchSelf();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             // Cleared even if UnpatchSelf threw, so a later Load's ApplyPatches builds a new
             // Harmony instance instead of returning early.
@@ -279,17 +275,15 @@ namespace SelroTra.RandomLevel
             {
                 Entries.DetachAll();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             try
             {
                 Picker.CancelPending();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
             // Emptying the set lets a later Load log every once-only key again.
             Reported.Clear();
@@ -324,7 +318,7 @@ namespace SelroTra.RandomLevel
             }
         }
 
-        /// <summary>Action page built and selectable: attach the left-of-action entry.</summary>
+        /// <summary>Rundown page built: attach its entries.</summary>
         [HarmonyPatch(typeof(CellMenu.CM_PageRundown_New), nameof(CellMenu.CM_PageRundown_New.Setup))]
         private static class RundownSetupPatch
         {
@@ -478,7 +472,7 @@ namespace SelroTra.RandomLevel
             }
             try
             {
-                _harmony = new Harmony("SelroTra.RandomLevel");
+                _harmony = new Harmony(PluginInfo.Guid);
                 // PatchAll finds the nested classes marked with HarmonyPatch in this assembly,
                 // which are the seven page hooks above.
                 _harmony.PatchAll(typeof(Plugin).Assembly);
@@ -498,9 +492,9 @@ namespace SelroTra.RandomLevel
                     // all.
                     _harmony?.UnpatchSelf();
                 }
-                catch (Exception cleanupError)
+                catch (Exception)
                 {
-                    _ = cleanupError; // could not patch; nothing left to undo, so stop quietly
+                    // could not patch; nothing left to undo, so stop quietly
                 }
                 // Left null so the guard at the top does not treat a failed attempt as patched.
                 _harmony = null;
@@ -713,9 +707,8 @@ namespace SelroTra.RandomLevel
             {
                 Instance?.Log.LogInfo(message);
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored;
             }
         }
 
@@ -728,9 +721,8 @@ namespace SelroTra.RandomLevel
             {
                 Instance?.Log.LogWarning(message);
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored;
             }
         }
 
@@ -765,9 +757,9 @@ namespace SelroTra.RandomLevel
             {
                 Instance?.Log.LogWarning("[" + key + "] " + error.GetType().Name + ": " + error.Message);
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored; // logging must never be the thing that crashes
+                // logging must never be the thing that crashes
             }
         }
 
@@ -819,10 +811,10 @@ namespace SelroTra.RandomLevel
                 // If GameStateManager.Current is null or already collected, the enum's default
                 // value is what gets mapped by PhaseOf.
                 eGameStateName current = default(eGameStateName);
-                GameStateManager state = GameStateManager.Current;
-                if (state != null && !state.WasCollected)
+                GameStateManager manager = GameStateManager.Current;
+                if (manager != null && !manager.WasCollected)
                 {
-                    current = state.m_currentStateName;
+                    current = manager.m_currentStateName;
                 }
                 phase = PhaseOf(current);
             }
@@ -887,33 +879,30 @@ namespace SelroTra.RandomLevel
             // keys.
             string coreType = "?";
             string online = "?";
-            string repSetup = "?";
+            string replicationSetup = "?";
             try
             {
                 coreType = SNet.CoreType.ToString();
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored;
             }
             try
             {
                 online = SNet.IsOnline.ToString();
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored;
             }
             try
             {
-                repSetup = SNet.IsReplicationSetup.ToString();
+                replicationSetup = SNet.IsReplicationSetup.ToString();
             }
-            catch (Exception ignored)
+            catch (Exception)
             {
-                _ = ignored;
             }
             return "coreType=" + coreType + " isOnline=" + online
-                + " replicationSetup=" + repSetup;
+                + " replicationSetup=" + replicationSetup;
         }
 
         /// <summary>Map a game state name to its entry phase (unreadable -> InLevel).</summary>
