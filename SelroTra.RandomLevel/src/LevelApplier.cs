@@ -225,7 +225,7 @@ internal static partial class LevelApplier
 			return ApplyOutcome.Refused;
 		}
 
-		// findexp by identity: the player-data object of THIS target.
+		// Find the expedition by identity: the player-data object of THIS target.
 		ExpeditionInTierData data = LevelRefs.Get(target.Id);
 		if (data == null)
 		{
@@ -280,7 +280,7 @@ internal static partial class LevelApplier
 		if (facts.NativeChangeArgumentMatches &&
 		    string.Equals(LevelSource.LoadedRundownKey(out string loadedDetail), target.RundownKey, StringComparison.Ordinal))
 		{
-			LastSwitchReason = "loaded-block-native-change";
+			LastSwitchReason = LocalRundownSwitchPolicy.ReasonSameRundown;
 			return TryChange(target, data, window, page, out detail);
 		}
 
@@ -436,10 +436,10 @@ internal static partial class LevelApplier
 			return false;
 		}
 
-		ulong now = RoomId(out string why);
-		if (now != 0UL && now != pending.RoomId)
+		ulong currentRoomId = RoomId(out string why);
+		if (currentRoomId != 0UL && currentRoomId != pending.RoomId)
 		{
-			detail = "the room changed (issued in " + pending.RoomId + ", now " + now + "; " + why + ")";
+			detail = "the room changed (issued in " + pending.RoomId + ", now " + currentRoomId + "; " + why + ")";
 			return true;
 		}
 
@@ -473,10 +473,10 @@ internal static partial class LevelApplier
 			return false;
 		}
 
-		ulong now = RoomId(out string why);
-		if (now == 0UL || pending.RoomId == 0UL || now != pending.RoomId)
+		ulong currentRoomId = RoomId(out string why);
+		if (currentRoomId == 0UL || pending.RoomId == 0UL || currentRoomId != pending.RoomId)
 		{
-			detail = "room mismatch (issued in " + pending.RoomId + ", now " + now + " - " + why + ")";
+			detail = "room mismatch (issued in " + pending.RoomId + ", now " + currentRoomId + " - " + why + ")";
 			return false;
 		}
 
@@ -850,7 +850,7 @@ internal static partial class LevelApplier
 		// SOME other expedition.
 		if (!WindowShowsTarget(window, target, out string showDetail, out bool readable))
 		{
-			// readable is false when the identity policy answers Unknown or the read threw, and
+			// readable is false when the identity policy answers Undecided or the read threw, and
 			// that gives NotYet. A readable mismatch means the window holds another expedition,
 			// and the refusal is final.
 			if (!readable)
@@ -946,7 +946,7 @@ internal static partial class LevelApplier
 	/// Creates the single pending record and tests it once straight away. A press that has already
 	/// taken effect when the handler returns clears the record and gives Applied without waiting.
 	/// </summary>
-	private static ApplyOutcome Pending(PlayableLevel target, IntPtr dataPointer, string route, float now, string label, out string detail, ulong roomId = 0UL)
+	private static ApplyOutcome Pending(PlayableLevel target, IntPtr dataPointer, string route, float started, string label, out string detail, ulong roomId = 0UL)
 	{
 		bool issuedInLobby = InLobbyNow();
 		_pending = new PendingChange
@@ -960,10 +960,10 @@ internal static partial class LevelApplier
 			DataPointer = dataPointer,
 			RoomId = roomId != 0UL ? roomId : issuedInLobby ? RoomId(out _) : 0UL,
 			IssuedInLobby = issuedInLobby,
-			Deadline = now + ConfirmTimeoutSeconds,
+			Deadline = started + ConfirmTimeoutSeconds,
 		};
 		LastRoute = route;
-		if (Matches(_pending, out string now2))
+		if (Matches(_pending, out string matchDetail))
 		{
 			_pending = null;
 			// Only a confirmed master selection moves the menu to LoadoutPage; the other routes
@@ -972,11 +972,11 @@ internal static partial class LevelApplier
 			{
 				FinishSwitchPage();
 			}
-			detail = label + " confirmed on invoke: " + now2;
+			detail = label + " confirmed on invoke: " + matchDetail;
 			return ApplyOutcome.Applied;
 		}
 
-		detail = label + " invoked (id=" + InvocationId(route) + "); waiting up to " + ConfirmTimeoutSeconds.ToString("0") + "s for the game to confirm: " + now2;
+		detail = label + " invoked (id=" + InvocationId(route) + "); waiting up to " + ConfirmTimeoutSeconds.ToString("0") + "s for the game to confirm: " + matchDetail;
 		return ApplyOutcome.Pending;
 	}
 
@@ -1066,14 +1066,14 @@ internal static partial class LevelApplier
 
 		// A match is checked before the room and the deadline, so a change that took effect just
 		// as the lobby closed or the time ran out still counts as applied.
-		if (Matches(pending, out string now))
+		if (Matches(pending, out string matchDetail))
 		{
 			_pending = null;
 			if (pending.Route == RouteSwitch)
 			{
 				FinishSwitchPage();
 			}
-			detail = pending.Route + " confirmed: " + now;
+			detail = pending.Route + " confirmed: " + matchDetail;
 			return ApplyOutcome.Applied;
 		}
 
@@ -1091,11 +1091,11 @@ internal static partial class LevelApplier
 		{
 			_pending = null;
 			LastRefusalIsFinal = true;
-			detail = pending.Route + " was not confirmed within " + ConfirmTimeoutSeconds.ToString("0") + "s (" + now + "); the change is not counted";
+			detail = pending.Route + " was not confirmed within " + ConfirmTimeoutSeconds.ToString("0") + "s (" + matchDetail + "); the change is not counted";
 			return ApplyOutcome.Refused;
 		}
 
-		detail = now;
+		detail = matchDetail;
 		return ApplyOutcome.Pending;
 	}
 
@@ -1143,7 +1143,7 @@ internal static partial class LevelApplier
 
 			uint layout = active.LevelLayoutData;
 			bool sameObject = pending.DataPointer != IntPtr.Zero && active.Pointer == pending.DataPointer;
-			bool place = (int)activeData.tier == pending.Tier && activeData.expeditionIndex == pending.Index &&
+			bool placeMatches = (int)activeData.tier == pending.Tier && activeData.expeditionIndex == pending.Index &&
 			             (sameObject || (pending.Layout != 0 && layout == pending.Layout));
 
 			string key = null;
@@ -1153,7 +1153,7 @@ internal static partial class LevelApplier
 			bool inBlock = ActiveBelongsToBlock(pending.RundownKey, active, out string blockDetail);
 			bool sameRoom = SameRoomAsIssued(pending, out string roomDetail);
 			bool confirmed = ConfirmationPolicy.Confirms(
-				new ConfirmFacts(place, string.Equals(key, pending.RundownKey, StringComparison.Ordinal), inBlock, pending.Route == RouteSwitch, sameRoom),
+				new ConfirmFacts(placeMatches, string.Equals(key, pending.RundownKey, StringComparison.Ordinal), inBlock, pending.Route == RouteSwitch, sameRoom),
 				out string reason);
 
 			detail = reason + ": active tier" + (int)activeData.tier + "/exp" + activeData.expeditionIndex + "/layout" + layout +
@@ -1190,10 +1190,10 @@ internal static partial class LevelApplier
 			uint windowLayout = windowData == null ? 0 : windowData.LevelLayoutData;
 			bool sameObject = windowData != null && pending.DataPointer != IntPtr.Zero && windowData.Pointer == pending.DataPointer;
 			bool sameLayout = pending.Layout != 0 && windowLayout == pending.Layout;
-			bool sameIndex = (int)window.m_tier == pending.Tier && window.m_expIndex == pending.Index;
+			bool samePlace = (int)window.m_tier == pending.Tier && window.m_expIndex == pending.Index;
 			string windowKey = ReadWindowKey(window);
 			WindowIdentity identity = WindowIdentityPolicy.Decide(
-				new WindowFacts(windowKey, pending.RundownKey, sameIndex, sameLayout, sameObject),
+				new WindowFacts(windowKey, pending.RundownKey, samePlace, sameLayout, sameObject),
 				out string identityReason);
 
 			detail = "window shows tier" + (int)window.m_tier + "/exp" + window.m_expIndex + "/layout" + windowLayout +
@@ -1228,7 +1228,7 @@ internal static partial class LevelApplier
 
 		if (string.IsNullOrEmpty(key))
 		{
-			detail = "the pending change names no rundown";
+			detail = ConfirmationPolicy.ReasonNoKey;
 			return false;
 		}
 
@@ -1333,13 +1333,13 @@ internal static partial class LevelApplier
 				return false;
 			}
 
-			bool sameObject = active.Pointer == data.Pointer || active.LevelLayoutData == data.LevelLayoutData;
+			bool sameExpedition = active.Pointer == data.Pointer || active.LevelLayoutData == data.LevelLayoutData;
 
 			string key = null;
 			try { key = RundownManager.ActiveRundownKey; }
 			catch (Exception ex) { Plugin.WarnOnce("apply-already-active-key", ex); }
 
-			bool inBlock = string.IsNullOrEmpty(target.RundownKey) || ActiveBelongsToBlock(target.RundownKey, active, out string blockDetail);
+			bool inBlock = string.IsNullOrEmpty(target.RundownKey) || ActiveBelongsToBlock(target.RundownKey, active, out _);
 
 			detail = "tier" + (int)activeData.tier +
 			         "/exp" + activeData.expeditionIndex +
@@ -1348,7 +1348,7 @@ internal static partial class LevelApplier
 			         " expected=" + (string.IsNullOrEmpty(target.RundownKey) ? "<none>" : target.RundownKey) +
 			         " activeRowInExpectedBlock=" + inBlock;
 
-			return sameObject && inBlock &&
+			return sameExpedition && inBlock &&
 			       (int)activeData.tier == target.Tier &&
 			       activeData.expeditionIndex == target.Index;
 		}
@@ -1368,7 +1368,7 @@ internal static partial class LevelApplier
 	{
 		// Compares the window against the data object passed in, not the registry entry, and takes
 		// layout equality from the two objects. The final verdict belongs to WindowIdentityPolicy,
-		// and only Confirms counts.
+		// and only Match counts.
 		detail = string.Empty;
 		try
 		{
@@ -1376,10 +1376,10 @@ internal static partial class LevelApplier
 			uint windowLayout = windowData == null ? 0 : windowData.LevelLayoutData;
 			bool sameObject = windowData != null && data != null && windowData.Pointer == data.Pointer;
 			bool sameLayout = windowData != null && data != null && windowData.LevelLayoutData == data.LevelLayoutData;
-			bool sameIndex = (int)window.m_tier == target.Tier && window.m_expIndex == target.Index;
+			bool samePlace = (int)window.m_tier == target.Tier && window.m_expIndex == target.Index;
 			string windowKey = ReadWindowKey(window);
 			WindowIdentity identity = WindowIdentityPolicy.Decide(
-				new WindowFacts(windowKey, target.RundownKey, sameIndex, sameLayout, sameObject),
+				new WindowFacts(windowKey, target.RundownKey, samePlace, sameLayout, sameObject),
 				out string identityReason);
 
 			detail = "tier" + (int)window.m_tier +
@@ -1411,7 +1411,7 @@ internal static partial class LevelApplier
 	/// <summary>
 	/// Same comparison as WindowShows, but against the object registered for target.Id and the
 	/// target's own layout; a zero target layout never matches by layout. readable is false when
-	/// the policy answers Unknown or a read throws.
+	/// the policy answers Undecided or a read throws.
 	/// </summary>
 	internal static bool WindowShowsTarget(CM_ExpeditionWindow window, PlayableLevel target, out string detail, out bool readable)
 	{
@@ -1430,10 +1430,10 @@ internal static partial class LevelApplier
 			ExpeditionInTierData wanted = LevelRefs.Get(target.Id);
 			bool sameObject = windowData != null && wanted != null && windowData.Pointer == wanted.Pointer;
 			bool sameLayout = target.LevelLayoutData != 0 && windowLayout == target.LevelLayoutData;
-			bool sameIndex = (int)window.m_tier == target.Tier && window.m_expIndex == target.Index;
+			bool samePlace = (int)window.m_tier == target.Tier && window.m_expIndex == target.Index;
 			string windowKey = ReadWindowKey(window);
 			WindowIdentity identity = WindowIdentityPolicy.Decide(
-				new WindowFacts(windowKey, target.RundownKey, sameIndex, sameLayout, sameObject),
+				new WindowFacts(windowKey, target.RundownKey, samePlace, sameLayout, sameObject),
 				out string identityReason);
 
 			detail = "window shows tier" + (int)window.m_tier +
@@ -1515,7 +1515,7 @@ internal static partial class LevelApplier
 
 	/// <summary>
 	/// Maps the current menu page number to three answers. Only the listed numbers are reported as
-	/// on or away from the rundown; every other value, and any read failure, is Unknown, so an
+	/// on or away from the rundown; every other value, and any read failure, is Unreadable, so an
 	/// unrecognised page is never reported as a definite place.
 	/// </summary>
 	internal static PageSighting RundownPage(out string detail)
@@ -1855,7 +1855,7 @@ internal static partial class LevelApplier
 			return false;
 		}
 
-		bool drawn = TryFindIcon(page, data, target, out CM_ExpeditionIcon_New icon, out string iconDetail);
+		bool drawn = TryFindIcon(page, data, target, out _, out string iconDetail);
 		detail = drawn ? "icon drawn (" + iconDetail + ")" : iconDetail;
 		return drawn;
 	}

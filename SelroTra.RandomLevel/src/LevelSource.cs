@@ -76,28 +76,27 @@ internal static class LevelSource
         // LevelRefs is cleared before Collect remembers each row's id again in this pass, so the
         // remembered rows match this snapshot.
         LevelRefs.Clear();
-        string page;
-        // Besides returning the blocks, LoadedBlocks fills reviewed with block pointer to proven
+        // Besides returning the blocks, LoadedBlocks fills trustedKeys with block pointer to proven
         // key and rebuilds _keyedBlocks, so KnowsSector reflects this snapshot from here on.
-        var keyed = LoadedBlocks(out page, out var reviewed);
+        var blocks = LoadedBlocks(out var note, out var trustedKeys);
         // With no blocks the detail carries only LoadedBlocks' note, and both the flat list and
         // sectors come back empty.
-        if (keyed.Count == 0)
+        if (blocks.Count == 0)
         {
-            detail = "no loaded rundown block (" + page + ")";
+            detail = "no loaded rundown block (" + note + ")";
             return all;
         }
-        // order collects "key=playable/rows" per accepted block, parts collects "key(source)", and
+        // sectorCounts collects "key=playable/rows" per accepted block, keySources collects "key(source)", and
         // the tally counts across all blocks of the pass.
-        var order = new StringBuilder();
-        var parts = new StringBuilder();
+        var sectorCounts = new StringBuilder();
+        var keySources = new StringBuilder();
         var tally = new Tally();
-        foreach (var block in keyed)
+        foreach (var block in blocks)
         {
             // A key paired while loading the blocks wins; otherwise the key is resolved
             // from the block itself.
             string rundownKey, src;
-            if (reviewed.TryGetValue(block.Pointer, out var trusted) && !string.IsNullOrEmpty(trusted))
+            if (trustedKeys.TryGetValue(block.Pointer, out var trusted) && !string.IsNullOrEmpty(trusted))
             {
                 rundownKey = trusted;
                 src = "page ring key (trusted pairing)";
@@ -109,7 +108,7 @@ internal static class LevelSource
                 rundownKey = ResolveBlockKey(block, out src);
             }
             // A keyless block is warned about once per label and contributes no rows, though it
-            // still counts in the "rundowns=" total because keyed.Count includes it.
+            // still counts in the "rundowns=" total because blocks.Count includes it.
             if (string.IsNullOrEmpty(rundownKey))
             {
                 tally.SkippedNoKey++;
@@ -125,9 +124,9 @@ internal static class LevelSource
                 tally.SkippedNoIndex++;
                 continue;
             }
-            // parts lists only blocks that passed both the key and the bias checks, in load order.
-            if (parts.Length > 0) parts.Append(',');
-            parts.Append(rundownKey).Append('(').Append(src).Append(')');
+            // keySources lists only blocks that passed both the key and the bias checks, in load order.
+            if (keySources.Length > 0) keySources.Append(',');
+            keySources.Append(rundownKey).Append('(').Append(src).Append(')');
             tally.Blocks++;
             var raw = new List<RawLevel>();
             // Tiers are collected in order A to E into one raw list, so rows follow tier first and
@@ -145,16 +144,16 @@ internal static class LevelSource
             // The flat list is a plain concatenation; a level that appears in two sectors appears
             // twice here.
             all.AddRange(levels);
-            if (order.Length > 0) order.Append(' ');
-            order.Append(rundownKey).Append('=').Append(levels.Count).Append('/').Append(raw.Count);
+            if (sectorCounts.Length > 0) sectorCounts.Append(' ');
+            sectorCounts.Append(rundownKey).Append('=').Append(levels.Count).Append('/').Append(raw.Count);
         }
         // Sorting happens once over the flattened list; each SectorPool keeps the order Build
         // returned.
         LevelCatalog.Sort(all);
         // Example: two accepted blocks with keys K1 and K2 that keep 12 of 15 and 8 of 8 rows give
         // "sectors[K1=12/15 K2=8/8] playable=20".
-        detail = "rundowns=" + keyed.Count + " [" + parts + "] active=" + ActiveKeyForLog() + " " + tally
-                 + " sectors[" + order + "] playable=" + all.Count;
+        detail = "rundowns=" + blocks.Count + " [" + keySources + "] active=" + ActiveKeyForLog() + " " + tally
+                 + " sectors[" + sectorCounts + "] playable=" + all.Count;
         return all;
     }
 
@@ -213,22 +212,21 @@ internal static class LevelSource
         catch (System.Exception) { inLobby = false; }
         if (inLobby)
         {
-            string lk, lsrc;
             // ActiveRundownKey prefers the active-expedition packet's key and falls back to the
             // locally loaded key.
-            lk = ActiveRundownKey(out lsrc);
-            if (!string.IsNullOrEmpty(lk))
+            var activeKey = ActiveRundownKey(out var activeWhy);
+            if (!string.IsNullOrEmpty(activeKey))
             {
                 // In the lobby a key missing from the catalog ends the search with null; it does
                 // not fall through to the page, so a rundown that was never enumerated is never
                 // reported.
-                if (!KnowsSector(lk))
+                if (!KnowsSector(activeKey))
                 {
-                    evidence = "active rundown '" + lk + "' (" + lsrc + ") is not in the catalog: not committed";
+                    evidence = "active rundown '" + activeKey + "' (" + activeWhy + ") is not in the catalog: not committed";
                     return null;
                 }
                 evidence = "active rundown (lobby authoritative)";
-                return lk;
+                return activeKey;
             }
         }
         // Outside the lobby a sector is only readable while the page shows the map.
@@ -238,31 +236,29 @@ internal static class LevelSource
             evidence = "page stage '" + stage + "': no committed sector";
             return null;
         }
-        string pk, psrc;
         // PageBlockKey returns null for a page whose game object is not active in the hierarchy,
         // so a recorded block on a hidden page does not answer.
-        pk = PageBlockKey(out psrc);
-        if (!string.IsNullOrEmpty(pk))
+        var pageKey = PageBlockKey(out var pageWhy);
+        if (!string.IsNullOrEmpty(pageKey))
         {
             // A drawn block whose key is missing from the catalog stops the search just as in the
             // lobby branch.
-            if (!KnowsSector(pk))
+            if (!KnowsSector(pageKey))
             {
-                evidence = "page block '" + pk + "' (" + psrc + ") is not in the catalog: not committed";
+                evidence = "page block '" + pageKey + "' (" + pageWhy + ") is not in the catalog: not committed";
                 return null;
             }
-            evidence = "page block (" + psrc + ")";
-            return pk;
+            evidence = "page block (" + pageWhy + ")";
+            return pageKey;
         }
         // Last, the locally loaded rundown, but only when the catalog knows it.
-        string lockey, lsrclocal;
         // An uncatalogued local key gets no "not committed" message of its own; the search ends
         // with the generic evidence below.
-        lockey = LoadedRundownKey(out lsrclocal);
-        if (!string.IsNullOrEmpty(lockey) && KnowsSector(lockey))
+        var localKey = LoadedRundownKey(out var localWhy);
+        if (!string.IsNullOrEmpty(localKey) && KnowsSector(localKey))
         {
-            evidence = "locally loaded rundown (" + lsrclocal + ")";
-            return lockey;
+            evidence = "locally loaded rundown (" + localWhy + ")";
+            return localKey;
         }
         evidence = "no committed sector (page stage 'map', no known block drawn)";
         return null;
@@ -481,12 +477,12 @@ internal static class LevelSource
             // keyless is the subset of drawn rings without a key. Example: five live rings, four
             // drawn, one drawn keyless and three drawn pointing at K1, K1, K2 give listed=5
             // drawn=4 keyless=1 usable=[K1,K2].
-            int n = sels.Count, active = 0, keyless = 0, drawn = 0;
+            int n = sels.Count, listed = 0, keyless = 0, drawn = 0;
             for (int i = 0; i < n; i++)
             {
                 var sel = sels[i];
                 if (sel == null || sel.WasCollected) continue;
-                active++;
+                listed++;
                 // Only rings whose game object is active in the hierarchy count as drawn.
                 bool isDrawn;
                 // If reading the ring's game object throws, the ring is treated as not drawn and
@@ -500,7 +496,7 @@ internal static class LevelSource
                 // deduped (several rings can point at one rundown), in iteration order
                 if (!keys.Contains(k)) keys.Add(k);
             }
-            detail = "rings listed=" + active + " drawn=" + drawn + " keyless=" + keyless
+            detail = "rings listed=" + listed + " drawn=" + drawn + " keyless=" + keyless
                 + " usable=[" + string.Join(",", keys.ToArray()) + "] stage=" + stage;
         }
         catch (System.Exception e) { Plugin.WarnOnce("sector-rings", e); detail = "rings unreadable: " + e.GetType().Name; }
@@ -523,19 +519,19 @@ internal static class LevelSource
             if (page == null || page.WasCollected) return keys;
             var sels = page.m_rundownSelections;
             if (sels == null) { detail = "the page registers no rings"; return keys; }
-            int n = sels.Count, active = 0, keyless = 0;
+            int n = sels.Count, registered = 0, keyless = 0;
             for (int i = 0; i < n; i++)
             {
                 var sel = sels[i];
                 if (sel == null || sel.WasCollected) continue;
-                active++;
+                registered++;
                 var k = sel.RundownKey;
                 if (string.IsNullOrEmpty(k)) { keyless++; continue; }
                 // Duplicates are removed with List.Contains, which is linear per key; the order is
                 // that of first appearance.
                 if (!keys.Contains(k)) keys.Add(k);
             }
-            detail = "registered rings=" + active + " keys=" + keys.Count + " keyless=" + keyless
+            detail = "registered rings=" + registered + " keys=" + keys.Count + " keyless=" + keyless
                 + " [" + string.Join(",", keys.ToArray()) + "]";
         }
         catch (System.Exception e) { Plugin.WarnOnce("sector-selection-keys", e); detail = "rings unreadable: " + e.GetType().Name; }
@@ -553,7 +549,7 @@ internal static class LevelSource
         // not currently shown can still join the snapshot.
         var keys = SelectionKeys(out var why);
         if (keys.Count == 0) { detail = "registered=skipped (no selectable rundown is registered: " + why + ")"; return 0; }
-        int added = 0, total = 0, unlisted = 0, trip = 0;
+        int added = 0, total = 0, unlisted = 0, noRoundTrip = 0;
         try
         {
             // The whole RundownDataBlock table is scanned, not just the blocks already gathered,
@@ -566,27 +562,27 @@ internal static class LevelSource
                 RundownDataBlock block = null;
                 try { block = all[i]; } catch (System.Exception) { block = null; }
                 if (block == null || block.WasCollected) continue;
-                string native = null;
+                string nativeKey = null;
                 // A key proven earlier in this snapshot is reused first; otherwise the block's
                 // local key is looked up by the block object and then by its persistentID.
-                if (trustedKeys.TryGetValue(block.Pointer, out var trusted) && !string.IsNullOrEmpty(trusted)) native = trusted;
-                if (native == null) { try { native = RundownManager.GetLocalRundownKey(block); } catch (System.Exception) { native = null; } }
-                if (string.IsNullOrEmpty(native)) { try { native = RundownManager.GetLocalRundownKey(block.persistentID); } catch (System.Exception) { native = null; } }
+                if (trustedKeys.TryGetValue(block.Pointer, out var trusted) && !string.IsNullOrEmpty(trusted)) nativeKey = trusted;
+                if (nativeKey == null) { try { nativeKey = RundownManager.GetLocalRundownKey(block); } catch (System.Exception) { nativeKey = null; } }
+                if (string.IsNullOrEmpty(nativeKey)) { try { nativeKey = RundownManager.GetLocalRundownKey(block.persistentID); } catch (System.Exception) { nativeKey = null; } }
                 // unlisted counts blocks whose key could not be found or is not among the page's
                 // ring keys.
-                if (string.IsNullOrEmpty(native) || !keys.Contains(native)) { unlisted++; continue; }
+                if (string.IsNullOrEmpty(nativeKey) || !keys.Contains(nativeKey)) { unlisted++; continue; }
                 // A key that fails RoundTrips is neither paired nor added, and it is counted under
                 // noRoundTrip.
-                if (!RoundTrips(native, block)) { trip++; continue; }
+                if (!RoundTrips(nativeKey, block)) { noRoundTrip++; continue; }
                 // An existing pairing is never overwritten, so the first proven key for a pointer
                 // stays.
-                if (!trustedKeys.ContainsKey(block.Pointer)) trustedKeys[block.Pointer] = native;
+                if (!trustedKeys.ContainsKey(block.Pointer)) trustedKeys[block.Pointer] = nativeKey;
                 // A block that is already present still gets paired above but is not counted as
                 // added, because seen rejects its pointer.
                 if (seen.Add(block.Pointer)) { blocks.Add(block); added++; }
             }
             detail = "registered=" + total + " selectable=" + keys.Count + " added=" + added
-                   + " unlisted=" + unlisted + " noRoundTrip=" + trip + " (" + why + ")";
+                   + " unlisted=" + unlisted + " noRoundTrip=" + noRoundTrip + " (" + why + ")";
         }
         catch (System.Exception e)
         {
@@ -666,10 +662,10 @@ internal static class LevelSource
                     int n = 0;
                     // The native dictionary is walked by hand; only values are used, and n counts
                     // every entry, including ones with a null value.
-                    var etor = parsed.GetEnumerator();
-                    while (etor.MoveNext())
+                    var enumerator = parsed.GetEnumerator();
+                    while (enumerator.MoveNext())
                     {
-                        var pair = etor.Current;
+                        var pair = enumerator.Current;
                         n++;
                         var block = pair.Value;
                         // Parsed blocks get no proven key here; one comes later from a ring or
@@ -769,11 +765,11 @@ internal static class LevelSource
                     if (icon == null) continue;
                     var key = icon.RundownKey;
                     if (string.IsNullOrEmpty(key)) continue;
-                    var icdata = icon.DataBlock;
+                    var iconData = icon.DataBlock;
                     // Membership is tested by native pointer through ContainsExpedition, so the
                     // first icon in page order whose data is one of this block's rows decides the
                     // key.
-                    if (icdata != null && ContainsExpedition(block, icdata)) { source = "page icon"; return key; }
+                    if (iconData != null && ContainsExpedition(block, iconData)) { source = "page icon"; return key; }
                 }
         }
         catch (System.Exception e) { Plugin.WarnOnce("rundown-key-icon", e); }
@@ -866,10 +862,10 @@ internal static class LevelSource
         {
             // The packet names a tier and index; the block's own entry at that position must then
             // match the manager's active expedition.
-            pActiveExpedition act = RundownManager.GetActiveExpeditionData();
+            pActiveExpedition packet = RundownManager.GetActiveExpeditionData();
             var active = RundownManager.ActiveExpedition;
             if (active == null) return false;
-            var named = Lookup(block, act.tier, act.expeditionIndex);
+            var named = Lookup(block, packet.tier, packet.expeditionIndex);
             if (named == null) return false;
             // Layout identity is enough as well, so a distinct native object with an equal
             // LevelLayoutData counts as holding the active expedition.
@@ -1054,7 +1050,7 @@ internal static class LevelSource
         // Unlock state from RundownManager.CreateUnlockDatas, keyed by the row's pointer
         // and, where the native lookup confirms the entry's index, by that index.
         var pointerUnlock = new Dictionary<nint, bool>();
-        var unlocked = new Dictionary<int, bool>();
+        var indexUnlock = new Dictionary<int, bool>();
         int unlockRows = 0, unverifiedIndex = 0;
         try
         {
@@ -1095,7 +1091,7 @@ internal static class LevelSource
                             && (looked.Pointer == data.Pointer
                                 || data.LevelLayoutData != 0u && looked.LevelLayoutData == data.LevelLayoutData);
                         if (!matches) unverifiedIndex++;
-                        else unlocked[entryIndex] = entry.isUnlocked;
+                        else indexUnlock[entryIndex] = entry.isUnlocked;
                     }
                 }
         }
@@ -1128,43 +1124,43 @@ internal static class LevelSource
             try { row = tierData[i]; } catch (System.Exception e) { Plugin.WarnOnce("tier-row", e); continue; }
             if (row == null) continue;
             tally.Rows++;
-            bool knownNative;
+            bool rowUnlocked;
             // Unlock precedence per row: the pointer match first, then the verified native index
             // (the row's index plus the bias), then progression, and locked when none applies.
             if (pointerUnlock.TryGetValue(row.Pointer, out var byPointer))
             {
-                knownNative = byPointer;
+                rowUnlocked = byPointer;
             }
-            else if (unlocked.TryGetValue(i + bias, out var byIndex))
+            else if (indexUnlock.TryGetValue(i + bias, out var byIndex))
             {
-                knownNative = byIndex;
+                rowUnlocked = byIndex;
             }
             else
             {
                 merged++;
                 // Without progression data, or when the check throws, the row stays locked and is
                 // counted under UnverifiedLocked.
-                knownNative = false;
+                rowUnlocked = false;
                 if (haveProg)
                 {
-                    try { knownNative = RundownManager.CheckExpeditionUnlocked(row, tier, prog); }
+                    try { rowUnlocked = RundownManager.CheckExpeditionUnlocked(row, tier, prog); }
                     catch (System.Exception e) { Plugin.WarnOnce("unlock-check", e); }
                 }
-                if (!haveProg || !knownNative) tally.UnverifiedLocked++;
+                if (!haveProg || !rowUnlocked) tally.UnverifiedLocked++;
             }
             // The id is composed from the row's tier-list index i, not from the bias-shifted
             // native index.
-            var level = Make(row, rundownKey, (int)tier, i, knownNative);
+            var level = Make(row, rundownKey, (int)tier, i, rowUnlocked);
             // The row's own tier-list index, shifted by the calibrated bias, must lead the
             // native lookup back to the same row (reference or layout identity).
-            var carrier = Lookup(block, tier, i + bias);
+            var nativeRow = Lookup(block, tier, i + bias);
             // A row whose LevelLayoutData is 0 is never confirmed, even when the lookup returns
             // the very same object. Example: with bias +1, row 3 is confirmed when Lookup at index
             // 4 is this row or shares its non-zero layout.
-            bool nativeIndex = carrier != null
+            bool nativeIndex = nativeRow != null
                 && level.LevelLayoutData != 0u
-                && (carrier.Pointer == row.Pointer
-                    || carrier.LevelLayoutData == level.LevelLayoutData);
+                && (nativeRow.Pointer == row.Pointer
+                    || nativeRow.LevelLayoutData == level.LevelLayoutData);
             // Rejected rows are still added to raw; the flag travels into LevelCatalog.Build,
             // which the warning below names as the place they are dropped as IndexMismatch.
             level.NativeIndexConfirmed = nativeIndex;
