@@ -31,7 +31,7 @@ internal sealed class NativeEntry
     /// a second Build with the same name under the same parent retires the first clone.
     /// </summary>
     internal string Name;
-    internal string TemplateName = string.Empty;  // the anchor's name, captured at build time (diagnostics)
+    internal string AnchorName = string.Empty;  // the anchor's name, captured at build time (diagnostics)
     internal CM_PageBase Page;
     internal CM_Item Item;
     /// <summary>
@@ -138,12 +138,12 @@ internal sealed class NativeEntry
 
             // The clone comes from the layer's AddRectComp with the anchor's game object as source
             // and the anchor's parent as parent; the result is cast back to CM_Item.
-            RectTransformComp rect = layer.AddRectComp(
+            RectTransformComp clone = layer.AddRectComp(
                 anchor.gameObject,
                 GuiAnchor.MiddleCenter,
                 Vector2.zero,
                 parent);
-            item = rect == null ? null : rect.TryCast<CM_Item>();
+            item = clone == null ? null : clone.TryCast<CM_Item>();
             if (item == null)
             {
                 Plugin.WarnOnce("entry-clone", new InvalidOperationException("clone is not a CM_Item"));
@@ -166,7 +166,7 @@ internal sealed class NativeEntry
             item.m_alphaTextOnHover = false;
             item.m_clickBlink = false;
 
-            RectTransform rectTrans = rect.RectTrans;
+            RectTransform rectTrans = clone.RectTrans;
             if (rectTrans == null)
             {
                 throw new InvalidOperationException("clone has no RectTransform");
@@ -209,7 +209,7 @@ internal sealed class NativeEntry
                 Parent = parent,
                 ParentPointer = SafePointer(parent),
                 AnchorPointer = SafeItemPointer(anchor),
-                TemplateName = SafeObjectName(anchor),
+                AnchorName = SafeObjectName(anchor),
             };
 
             // The managed lambda captures the entry and ignores the int argument; ConvertDelegate
@@ -587,19 +587,19 @@ internal sealed class NativeEntry
 
                 // The anchor's collider is copied only when it sits on the anchor itself; a read
                 // that fails falls back to the clone's own rect.
-                bool sameCollider = false;
+                bool colliderOnAnchor = false;
                 try
                 {
-                    sameCollider = sourceHit != null
+                    colliderOnAnchor = sourceHit != null
                         && sourceHit.gameObject != null
                         && SafePointer(sourceHit.transform) == SafePointer(anchor.transform);
                 }
                 catch (Exception)
                 {
-                    sameCollider = false;
+                    colliderOnAnchor = false;
                 }
 
-                if (sameCollider)
+                if (colliderOnAnchor)
                 {
                     // Only size and offset are copied; the collider component itself stays the
                     // clone's own.
@@ -666,7 +666,7 @@ internal sealed class NativeEntry
     }
 
     // A result banner shown in the entry's own caption for the given number of seconds.
-    internal void Flash(string text, float seconds = 3f)
+    internal void Flash(string text, float seconds = EntryFeedback.DefaultSeconds)
     {
         if (Item == null || string.IsNullOrEmpty(text))
         {
@@ -803,7 +803,7 @@ internal sealed class NativeEntry
                     + result.ToString() + ", caption index " + CaptionIndex.ToString()
                     + ", attempt " + _captionAttempts.ToString()
                     + "): AppliedText stays '" + (AppliedText ?? "<none>") + "', so it is retried ("
-                    + (_captionAttempts <= 4 ? "0.25..1 s" : 2f.ToString() + " s") + " apart, indefinitely);"
+                    + (_captionAttempts <= EntryFeedback.MaxCaptionAttempts ? "0.25..1 s" : EntryFeedback.IdleRetrySeconds.ToString() + " s") + " apart, indefinitely);"
                     + " no other TextMeshPro child is written");
         }
         catch (Exception ex)
@@ -995,7 +995,7 @@ internal sealed class NativeEntry
             for (int i = 0; i < texts.Length; i++)
             {
                 // Null children keep a null entry, which keeps indices aligned with GetTexts.
-                snapshot[i] = texts[i] == null ? null : (string)texts[i].text;
+                snapshot[i] = texts[i] == null ? null : texts[i].text;
             }
 
             return snapshot;
@@ -1033,7 +1033,7 @@ internal sealed class NativeEntry
                 // A child counts only if it now reads the wanted text and did not before. Example:
                 // before ["A", "B"], wanted "B", after ["B", "B"] counts index 0 only, so count is
                 // 1.
-                if (string.Equals((string)texts[i].text, wanted, StringComparison.Ordinal)
+                if (string.Equals(texts[i].text, wanted, StringComparison.Ordinal)
                     && !string.Equals(before[i], wanted, StringComparison.Ordinal))
                 {
                     // index keeps the first changed child; count keeps growing past it.
@@ -1065,7 +1065,7 @@ internal sealed class NativeEntry
             }
 
             TextMeshPro text = texts[index];
-            return text == null ? null : (string)text.text;
+            return text == null ? null : text.text;
         }
         catch (Exception)
         {
@@ -1233,7 +1233,7 @@ internal sealed class NativeEntry
         Parent = null;
         Bound = false;
         AnchorPointer = IntPtr.Zero;
-        TemplateName = string.Empty;
+        AnchorName = string.Empty;
         Blocked = false;
         HaveAsked = false;
         ParentPointer = IntPtr.Zero;

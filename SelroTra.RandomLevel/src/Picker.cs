@@ -202,14 +202,14 @@ internal static class Picker
             }
 
             // No playable level yet, but drawn sector rings: start cold.
-            var illegalRings = LevelSource.Rings(out var ringDetail);
-            if (illegalRings.Count == 0)
+            var drawnRings = LevelSource.Rings(out var ringDetail);
+            if (drawnRings.Count == 0)
             {
                 Plugin.LogInfo($"press refused ({point}): no playable level and no drawn sector ring [{source}] [{ringDetail}] {scopeText}");
                 return "无可用行动数据";
             }
             // Every drawn ring is passed on; StartColdStart chooses among them.
-            return StartColdStart(point, state, options, illegalRings, ringDetail, source, scopeText);
+            return StartColdStart(point, state, options, drawnRings, ringDetail, source, scopeText);
         }
         if (playable.Count == 0)
         {
@@ -240,7 +240,7 @@ internal static class Picker
                 var drawn    = drawnRings[i];
                 var known    = false;
                 for (var k = 0; k < rings.Count; k++)
-                    if (rings[k] is { } rg && string.Equals(rg.Key, drawn, StringComparison.Ordinal))
+                    if (rings[k] is { } ring && string.Equals(ring.Key, drawn, StringComparison.Ordinal))
                     { known = true; break; }
                 if (!known) unknown.Add(drawn);
             }
@@ -288,18 +288,17 @@ internal static class Picker
         var ids = new List<string>(pool.Count);
         for (var i = 0; i < pool.Count; i++) ids.Add(pool[i].Id);
 
-        var history = History;
         // The bag is given the pool ids in pool order, the history entries and the AvoidRecent
         // setting.
-        var picked2 = Bag.Next(ids, history.Entries, Plugin.AvoidRecent.Value, true);
+        var drawnId = Bag.Next(ids, History.Entries, Plugin.AvoidRecent.Value, true);
 
         // The drawn id is mapped back to its level. An id missing from the pool refuses the press
         // instead of applying an unknown level.
-        var target = pool.Find(candidate => candidate.Id == picked2);
+        var target = pool.Find(candidate => candidate.Id == drawnId);
         if (target is null)
         {
             // Refuse rather than silently hosting a level the player did not see.
-            Plugin.LogInfo($"press refused ({point}): bag handed out an id that is not in the pool: {picked2}");
+            Plugin.LogInfo($"press refused ({point}): bag handed out an id that is not in the pool: {drawnId}");
             return "抽取失败";
         }
 
@@ -318,7 +317,7 @@ internal static class Picker
             Target               = target,
             TargetSector         = targetSector,
             Point                = point,
-            Pool                 = pool.Count,
+            PoolCount            = pool.Count,
             Source               = source + " " + scopeText,
             Started              = Now(),
             StartedInLobby       = state.InLobby,
@@ -333,10 +332,9 @@ internal static class Picker
         SectorAction action;
         try
         {
-            string why;
             // The first handshake step runs on the pressing frame, so a press whose sector already
             // matches can be applied immediately.
-            action = Step(pending, out why);
+            action = Step(pending, out var why);
             if (action == SectorAction.Abandon)
             {
                 // History is untouched and the level goes back to the pool.
@@ -351,11 +349,11 @@ internal static class Picker
             if (action is SectorAction.InvokeChange or SectorAction.InvokeIcon)
             {
                 // Re-verify against the sector budget before the game is touched.
-                if (!SectorFlowPolicy.MayInvoke(action, Now() - pending.Started, SectorBudgetSeconds, out var latest))
+                if (!SectorFlowPolicy.MayInvoke(action, Now() - pending.Started, SectorBudgetSeconds, out var budgetRefusal))
                 {
                     _pending = null;
                     Bag.Requeue(target.Id);
-                    Plugin.LogInfo($"press abandoned ({point}): {latest} (game untouched, level requeued){detail}");
+                    Plugin.LogInfo($"press abandoned ({point}): {budgetRefusal} (game untouched, level requeued){detail}");
                     return "分区未就绪";
                 }
 
@@ -434,7 +432,7 @@ internal static class Picker
             TargetSector    = sector,
             ColdStart       = true,
             Point           = point,
-            Pool            = 0,
+            PoolCount       = 0,
             Source          = sourceDetail + " " + scopeText,
             Started         = Now(),
             StartedInLobby  = state.InLobby,
@@ -449,8 +447,7 @@ internal static class Picker
         _pending = pending;
         try
         {
-            string stepWhy;
-            var action = Step(pending, out stepWhy);
+            var action = Step(pending, out var stepWhy);
             if (action == SectorAction.Abandon)
             {
                 _pending = null;
@@ -502,7 +499,7 @@ internal static class Picker
         pending.LastSector = pageSector;
         if (manualChoice)
         {
-            reason = "the player selected another sector by hand; not overriding it";
+            reason = SectorFlowPolicy.ReasonManualSector;
             return SectorAction.Abandon;
         }
 
@@ -512,17 +509,17 @@ internal static class Picker
         {
             // A cold start passes false for alreadyDrawn because no level icon exists to check
             // yet.
-            var settled = new SectorProgress(
+            var coldProgress = new SectorProgress(
                 state.InLobby, pending.TargetSector, pageSector,
                 pending.RequestedSector, pending.StartedSector,
                 false, Now() - pending.Started, SectorBudgetSeconds, allowedOnArrival, lobbyChanged);
 
-            var settledAction = SectorFlowPolicy.Decide(settled, out reason);
+            var coldAction = SectorFlowPolicy.Decide(coldProgress, out reason);
             // InvokeSector never comes back out of Step: it is turned into InvokeRing's WaitSector or Abandon.
-            if (settledAction == SectorAction.InvokeSector) return InvokeRing(pending, settled, pageSector, pageEvidence, out reason);
+            if (coldAction == SectorAction.InvokeSector) return InvokeRing(pending, coldProgress, pageSector, pageEvidence, out reason);
             // Once the page stands on the target sector, the rundown block must match as well,
             // because the level rows are read from that block.
-            if (settledAction == SectorAction.WaitSector && SectorFlowPolicy.SameSector(pageSector, pending.TargetSector))
+            if (coldAction == SectorAction.WaitSector && SectorFlowPolicy.SameSector(pageSector, pending.TargetSector))
             {
                 var block = LevelSource.PageBlockKey(out var blockEvidence);
                 if (!SectorFlowPolicy.SameSector(block, pending.TargetSector))
@@ -534,7 +531,7 @@ internal static class Picker
                 // searches.
                 return DrawInSector(pending, block!, out reason);
             }
-            return settledAction;
+            return coldAction;
         }
 
         // Looked at only before the hand-over; an invoked press is confirmed through
@@ -579,7 +576,7 @@ internal static class Picker
         {
             pending.RequestedSector = pending.TargetSector;
             Plugin.LogInfo($"press step ({pending.Point}): {route} [target={targetLabel} page={Describe(pageSector, pageEvidence)}]");
-            reason = "waiting for the game to show the target sector";
+            reason = SectorFlowPolicy.ReasonWaitingSector;
             return SectorAction.WaitSector;
         }
 
@@ -588,19 +585,19 @@ internal static class Picker
         {
             pending.OpenedSelection = true;
             Plugin.LogInfo($"press step ({pending.Point}): {route}; {opened} [target={targetLabel} page={Describe(pageSector, pageEvidence)}]");
-            reason = "opening the page's own sector selection stage";
+            reason = SectorFlowPolicy.ReasonOpeningSelectionStage;
             return SectorAction.WaitSector;
         }
 
         // After the stage has been opened, the press keeps holding only while the budget lasts.
         if (pending.OpenedSelection)
         {
-            if (!SectorFlowPolicy.MayInvoke(SectorAction.InvokeSector, progress.Elapsed, progress.Budget, out var waiting))
+            if (!SectorFlowPolicy.MayInvoke(SectorAction.InvokeSector, progress.Elapsed, progress.Budget, out var budgetRefusal))
             {
-                reason = waiting;
+                reason = budgetRefusal;
                 return SectorAction.Abandon;
             }
-            reason = "waiting for the page to draw the sector rings";
+            reason = SectorFlowPolicy.ReasonWaitingSelectionStage;
             return SectorAction.WaitSector;
         }
 
@@ -658,26 +655,26 @@ internal static class Picker
         // The draw is always narrowed to the navigated sector, even when the configured mode is
         // All; the scope text records that narrowing.
         var scope      = SectorScopePolicy.Resolve(PoolScope.Single, sector, SectorMemory.Trusted, freshRings);
-        var pool2      = SectorScopePolicy.Apply(fresh, scope);
-        var scopeText2 = SectorScopePolicy.Describe(scope, freshRings)
+        var freshPool  = SectorScopePolicy.Apply(fresh, scope);
+        var scopeText  = SectorScopePolicy.Describe(scope, freshRings)
             + (Plugin.ScopeMode == PoolScope.All ? " configured=All narrowed=Single (navigated)" : string.Empty);
 
-        if (pool2.Count == 0)
+        if (freshPool.Count == 0)
         {
-            reason = $"the sector the press switched to ('{sector}') has no playable level [{freshSource}] {scopeText2} (scope={Plugin.ScopeMode})";
+            reason = $"the sector the press switched to ('{sector}') has no playable level [{freshSource}] {scopeText} (scope={Plugin.ScopeMode})";
             return SectorAction.Abandon;
         }
 
         // The sector is trusted because the press itself moved the page onto it.
         SectorMemory.Trust(sector, "the cold-start press switched the page onto it", true);
 
-        var ids = new List<string>(pool2.Count);
-        for (var i = 0; i < pool2.Count; i++) ids.Add(pool2[i].Id);
+        var ids = new List<string>(freshPool.Count);
+        for (var i = 0; i < freshPool.Count; i++) ids.Add(freshPool[i].Id);
 
         // The draw works the same way as a normal press, against the shared bag and history.
         var picked = Bag.Next(ids, History.Entries, Plugin.AvoidRecent.Value, true);
 
-        var target = pool2.Find(candidate => candidate.Id == picked);
+        var target = freshPool.Find(candidate => candidate.Id == picked);
         if (target is null)
         {
             reason = $"the bag handed out an id that is not in the cold-start pool: {picked}";
@@ -688,18 +685,18 @@ internal static class Picker
         // sector so manual-choice detection begins fresh, and RequestedSector is cleared.
         pending.Target       = target;
         pending.TargetSector = LevelSource.SectorOf(freshSectors, target.Id) ?? target.RundownKey;
-        pending.Pool         = pool2.Count;
-        pending.Source       = freshSource + " " + scopeText2;
+        pending.PoolCount    = freshPool.Count;
+        pending.Source       = freshSource + " " + scopeText;
         pending.ColdStart    = false;
         pending.StartedSector = sector;
         pending.LastSector    = sector;
         pending.RequestedSector = null;
 
-        Plugin.LogInfo($"press step ({pending.Point}): cold start drew {target.ShortLabel} [{target.Id}] inside sector '{sector}' (pool={pool2.Count} remaining={Bag.Remaining}) [{freshSource}] {scopeText2}");
+        Plugin.LogInfo($"press step ({pending.Point}): cold start drew {target.ShortLabel} [{target.Id}] inside sector '{sector}' (pool={freshPool.Count} remaining={Bag.Remaining}) [{freshSource}] {scopeText}");
 
         // The next frame's Step takes the normal path and checks whether the target's icon is
         // drawn.
-        reason = "waiting for the target's expedition icon";
+        reason = SectorFlowPolicy.ReasonWaitingIcon;
         return SectorAction.WaitSector;
     }
 
@@ -723,7 +720,7 @@ internal static class Picker
 
         // TryApply reports Applied, Pending or a refusal. LastRoute and LastRefusalIsFinal are
         // read from LevelApplier afterwards.
-        var outcome = LevelApplier.TryApply(target, out var detail2);
+        var outcome = LevelApplier.TryApply(target, out var applyDetail);
 
         if (outcome == ApplyOutcome.Applied)
         {
@@ -731,16 +728,16 @@ internal static class Picker
 
             // A preview selection made while not in a lobby moves on to the hosting wait;
             // StartHosting records the history itself.
-            if (LevelApplier.LastRoute == "PREVIEW" && !InLobbyNow())
+            if (LevelApplier.LastRoute == LevelApplier.RoutePreview && !InLobbyNow())
             {
-                return StartHosting(pending.Point, target, detail2, detail);
+                return StartHosting(pending.Point, target, applyDetail, detail);
             }
 
             // History is recorded only here, in StartHosting, and in the confirmed branch of
             // PollConfirmation.
             Record(target.Id);
-            Plugin.LogInfo($"press applied ({pending.Point}): {target.ShortLabel} [{target.Id}] {detail2}{detail}");
-            return LevelApplier.LastRoute == "PREVIEW" ? "已选择（未创建大厅）" : "已更换";
+            Plugin.LogInfo($"press applied ({pending.Point}): {target.ShortLabel} [{target.Id}] {applyDetail}{detail}");
+            return LevelApplier.LastRoute == LevelApplier.RoutePreview ? "已选择（未创建大厅）" : "已更换";
         }
 
         if (outcome == ApplyOutcome.Pending)
@@ -752,7 +749,7 @@ internal static class Picker
             // Assigned again because ApplyNow is also called from PollConfirmation with the same
             // object, which has to stay current while the game settles the change.
             _pending        = pending;
-            Plugin.LogInfo($"press pending ({pending.Point}): {target.ShortLabel} [{target.Id}] {detail2}{detail}");
+            Plugin.LogInfo($"press pending ({pending.Point}): {target.ShortLabel} [{target.Id}] {applyDetail}{detail}");
             return "已发送…";
         }
 
@@ -762,7 +759,7 @@ internal static class Picker
         // returns to the pool.
         if (LevelApplier.LastRefusalIsFinal) Bag.RequeueDeferred(target.Id); else Bag.Requeue(target.Id);
         // Route adds the last switch reason to this log line when there is one.
-        Plugin.LogInfo($"press failed ({pending.Point}): {target.ShortLabel} [{target.Id}] {detail2}{Route(pending)} (level requeued, history unchanged){detail}");
+        Plugin.LogInfo($"press failed ({pending.Point}): {target.ShortLabel} [{target.Id}] {applyDetail}{Route(pending)} (level requeued, history unchanged){detail}");
         return "未生效，请重试";
     }
 
@@ -800,7 +797,7 @@ internal static class Picker
                 if (outcome == ApplyOutcome.Pending) return;
 
                 _pending = null;
-                var tail = $" pool={pending.Pool} remaining={Bag.Remaining} source=[{pending.Source}]";
+                var tail = $" pool={pending.PoolCount} remaining={Bag.Remaining} source=[{pending.Source}]";
                 if (outcome == ApplyOutcome.Applied)
                 {
                     // A confirmed change makes its sector the trusted one.
@@ -808,7 +805,7 @@ internal static class Picker
                         "a confirmed change landed on it",
                         LevelSource.KnowsSector(pending.TargetSector));
 
-                    if (LevelApplier.LastRoute == "PREVIEW" && !InLobbyNow())
+                    if (LevelApplier.LastRoute == LevelApplier.RoutePreview && !InLobbyNow())
                     {
                         // The hosting wait's first caption is shown on the pressed button, because
                         // no Press call is waiting for it.
@@ -818,7 +815,7 @@ internal static class Picker
 
                     Record(pending.Target.Id);
                     Plugin.LogInfo($"press applied ({pending.Point}): {pending.Target.ShortLabel} [{pending.Target.Id}] {detail}{tail}");
-                    Flash(pending.Point, LevelApplier.LastRoute == "PREVIEW" ? "已选择（未创建大厅）" : "已更换");
+                    Flash(pending.Point, LevelApplier.LastRoute == LevelApplier.RoutePreview ? "已选择（未创建大厅）" : "已更换");
                 }
                 else
                 {
@@ -845,7 +842,7 @@ internal static class Picker
             // Holding presses, cold starts included, go through the same Step as the pressing
             // frame.
             var action = Step(pending, out var reason);
-            var tail = $" pool={pending.Pool} remaining={Bag.Remaining} source=[{pending.Source}]";
+            var tail = $" pool={pending.PoolCount} remaining={Bag.Remaining} source=[{pending.Source}]";
 
             if (action == SectorAction.WaitSector) return;
             if (action is SectorAction.InvokeChange or SectorAction.InvokeIcon)
@@ -893,7 +890,7 @@ internal static class Picker
         // A button that is missing or no longer alive is skipped; otherwise the text shows for 3
         // seconds.
         if (entry is null || !entry.Alive()) return;
-        entry.Flash(text!, 3f);
+        entry.Flash(text!, EntryFeedback.DefaultSeconds);
     }
 
     /// <summary>The last switch reason, for the not-applied log line; empty when there is none.</summary>
@@ -1035,12 +1032,11 @@ internal static class Picker
             var active = LevelApplier.ActiveTargetConfirmed(hosting.Target, out var activeDetail);
             var shown  = LevelApplier.LoadoutShown(out var pageDetail);
 
-            var hostReason = string.Empty;
             // The facts report that the button was pressed, whether the lobby deadline still
             // holds, and whether the state and room reads succeeded.
             var verdict = HostPolicy.Decide(new HostFacts(true, inLobby, isMaster, active, shown,
                 hosting.RoomId, roomNow, Now() <= hosting.LobbyDeadline, hosting.HostConfirmed,
-                lobbyRead && masterRead, roomRead), out hostReason);
+                lobbyRead && masterRead, roomRead), out var hostReason);
 
             var roomDesc = hosting.RoomId != 0UL ? hosting.RoomId.ToString() : "<no room id>";
             // For example, a frame with lobby flag true, master unread and no room gives
@@ -1167,12 +1163,12 @@ internal static class Picker
         // Any definite sighting clears the unknown timer.
         hosting.PageUnknownSince = 0f;
 
-        var showsTarget = LevelApplier.WindowShowsTarget(window, hosting.Target, out var shows, out var decisive);
+        var showsTarget = LevelApplier.WindowShowsTarget(window, hosting.Target, out var windowDetail, out var decisive);
         // Only a decisive reading of another level cancels the wait; an undecided reading keeps
         // waiting.
         if (!showsTarget && decisive)
         {
-            detail = $"the window shows another level now ({shows}), so no room is started";
+            detail = $"the window shows another level now ({windowDetail}), so no room is started";
             return true;
         }
         return false;
@@ -1180,24 +1176,24 @@ internal static class Picker
 
     /// <summary>The log detail for a host wait that ended on a diagnostic verdict.</summary>
     static string HostTimeout(HostVerdict verdict, string reason, string room, string roomWhy,
-        string active, string page, string host)
+        string active, string page, string reads)
     {
         // The budget appears as whole seconds, so 15 becomes "15".
         var budget = LobbyNewDeadlineSeconds.ToString("0");
         switch (verdict)
         {
             case HostVerdict.LateNoRoomId:
-                return $"{reason} within {budget}s of the single host-button press ({roomWhy}; {host}); no room is claimed";
+                return $"{reason} within {budget}s of the single host-button press ({roomWhy}; {reads}); no room is claimed";
             case HostVerdict.LateUnreadable:
-                return $"the lobby/host state could not be read within {budget}s of the single host-button press ({roomWhy}; {host}); no room is claimed and no leave is reported";
+                return $"the lobby/host state could not be read within {budget}s of the single host-button press ({roomWhy}; {reads}); no room is claimed and no leave is reported";
             case HostVerdict.LateNeverHosted:
-                return $"room {room} was readable, but this player was never reported as its host within {budget}s of the single host-button press ({roomWhy}; {host})";
+                return $"room {room} was readable, but this player was never reported as its host within {budget}s of the single host-button press ({roomWhy}; {reads})";
             case HostVerdict.LateAfterDeadline:
-                return $"room {room}, this level and the native loadout page were first read together on a frame after the {budget}s budget ({host}; {active}; {page})";
+                return $"room {room}, this level and the native loadout page were first read together on a frame after the {budget}s budget ({reads}; {active}; {page})";
             case HostVerdict.LateTargetMismatch:
-                return $"room {room} exists, but its active expedition is not this level within {budget}s ({active}; {host})";
+                return $"room {room} exists, but its active expedition is not this level within {budget}s ({active}; {reads})";
             default:
-                return $"room {room} and this level were confirmed, but the native loadout page was not reached within {budget}s ({active}; {page}; {host})";
+                return $"room {room} and this level were confirmed, but the native loadout page was not reached within {budget}s ({active}; {page}; {reads})";
         }
     }
 
@@ -1375,7 +1371,7 @@ internal static class Picker
         /// </summary>
         public bool Invoked;
         public EntryPoint Point;
-        public int Pool;
+        public int PoolCount;
         public string Source = string.Empty;
         /// <summary>
         /// The reference time for the sector budget, reset at the hand-over.
