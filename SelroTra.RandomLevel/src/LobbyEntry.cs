@@ -42,7 +42,7 @@ namespace SelroTra.RandomLevel
         private static readonly PlacementWatch Watch = new PlacementWatch(0.5f);
         /// <summary>
         /// The last action that Maintain logged. A line is written only when the action changes,
-        /// and a rebuild resets it to Placed.
+        /// and a rebuild resets it to Place.
         /// </summary>
         private static PlacementAction _lastAction;
 
@@ -166,8 +166,7 @@ namespace SelroTra.RandomLevel
                 return;
             }
 
-            CellMenu.CM_Item anchor;
-            AnchorSlot slot = PickAnchor(_page, out anchor);
+            AnchorSlot slot = PickAnchor(_page, out CellMenu.CM_Item anchor);
             // With no usable anchor, the clone is hidden and blocked but not destroyed, so it can
             // come back when a button is shown again.
             if (slot == AnchorSlot.None || anchor == null)
@@ -202,7 +201,7 @@ namespace SelroTra.RandomLevel
                     return;
                 }
 
-                // A fresh build counts as Placed, so the next maintenance line is logged only when
+                // A fresh build counts as Place, so the next maintenance line is logged only when
                 // the watch reports a different action.
                 _lastAction = PlacementAction.Place;
                 // Build left the clone hidden; this applies the policy so the clone appears if the
@@ -217,19 +216,18 @@ namespace SelroTra.RandomLevel
                 return;
             }
 
-            PlacementWatch watch = Watch;
             // Anchor and neighbour boxes are measured in the clone's parent, so all boxes share
             // one coordinate space.
-            Box itemInSpace = NativeEntry.BoxIn(anchor.RectTrans, space);
-            NeighbourSnapshot neighbours = Capture(space);
-            if (neighbours == null)
+            Box anchorBox = NativeEntry.BoxIn(anchor.RectTrans, space);
+            NeighbourSnapshot snapshot = Capture(space);
+            if (snapshot == null)
             {
                 return;
             }
 
             // The watch gets the anchor box, a neighbour signature, the Blocked flag and unscaled
-            // time. Idle means nothing needs doing, and most frames end here.
-            PlacementAction action = watch.Observe(itemInSpace, neighbours.Signature(), _entry.Blocked, UnityEngine.Time.unscaledTime);
+            // time. None means nothing needs doing, and most frames end here.
+            PlacementAction action = Watch.Observe(anchorBox, snapshot.Signature(), _entry.Blocked, UnityEngine.Time.unscaledTime);
             if (action == PlacementAction.None)
             {
                 return;
@@ -238,7 +236,7 @@ namespace SelroTra.RandomLevel
             if (action != _lastAction)
             {
                 _lastAction = action;
-                Plugin.LogInfo("lobby maintenance: " + action + " (anchor " + itemInSpace + ", neighbours=" + neighbours.Count + ", scope=" + neighbours.Scope + (_entry.Blocked ? ", was blocked" : string.Empty) + ")");
+                Plugin.LogInfo("lobby maintenance: " + action + " (anchor " + anchorBox + ", neighbours=" + snapshot.Count + ", scope=" + snapshot.Scope + (_entry.Blocked ? ", was blocked" : string.Empty) + ")");
             }
 
             // Drift is checked before re-placing, so the warning reports where the page moved the
@@ -246,7 +244,7 @@ namespace SelroTra.RandomLevel
             VerifyPosition();
             // The snapshot already captured is reused, so placement sees the same neighbours that
             // the watch judged.
-            Place(_entry, anchor, neighbours);
+            Place(_entry, anchor, snapshot);
             Entries.Apply(EntryPoint.Lobby);
         }
 
@@ -303,8 +301,7 @@ namespace SelroTra.RandomLevel
 
         private static CellMenu.CM_Item AnchorOf(CellMenu.CM_PageLoadout page)
         {
-            CellMenu.CM_Item anchor;
-            return PickAnchor(page, out anchor) == AnchorSlot.None ? null : anchor;
+            return PickAnchor(page, out CellMenu.CM_Item anchor) == AnchorSlot.None ? null : anchor;
         }
 
         private static CellMenu.CM_Item ReadButton(CellMenu.CM_PageLoadout page, bool deploy)
@@ -341,10 +338,10 @@ namespace SelroTra.RandomLevel
                     return AnchorCandidate.Missing;
                 }
 
-                bool active = item.gameObject.activeInHierarchy && item.IsVisible;
+                bool visible = item.gameObject.activeInHierarchy && item.IsVisible;
                 BoxCollider2D collider = item.m_collider;
                 bool colliderEnabled = collider == null || collider.enabled;
-                return new AnchorCandidate(true, active, colliderEnabled, false);
+                return new AnchorCandidate(true, visible, colliderEnabled, false);
             }
             catch (Exception)
             {
@@ -413,35 +410,33 @@ namespace SelroTra.RandomLevel
             // The clone takes the anchor's width, so it matches the button it was cloned from.
             float width = anchorBox.Width;
             NeighbourSnapshot snap = snapshot ?? Capture(space);
-            List<Box> rects = new List<Box>();
-            if (snap != null) rects.AddRange(snap.Boxes);
+            List<Box> obstacles = new List<Box>();
+            if (snap != null) obstacles.AddRange(snap.Boxes);
             // The neighbour boxes plus the anchor make up the occupied set, which is why Report is
             // given the count minus one as the neighbour count.
-            rects.Add(anchorBox);
+            obstacles.Add(anchorBox);
             // The anchor's measured gap to its neighbours, so the native spacing is copied.
-            float gap = UiPlacement.NativeGutter(anchorBox, rects, 6f);
+            float gap = UiPlacement.NativeGutter(anchorBox, obstacles, UiPlacement.Gap);
             Box bounds = NativeEntry.BoxIn(PageRect(), space);
-            Box target = default(Box);
-            int skipped = 0;
             // TrySlotRight writes target and skipped. For example, if the first slot right of the
             // anchor is taken by another button, it moves past that button and counts one skipped
             // column, giving up after MaxSkippedColumns.
             SlotResult result = UiPlacement.TrySlotRight(
-                anchorBox, width, gap, 4f, rects,
-                MaxSkippedColumns, bounds, out target, out skipped);
+                anchorBox, width, gap, UiPlacement.RowPadding, obstacles,
+                MaxSkippedColumns, bounds, out Box target, out int skipped);
 
             if (result == SlotResult.Placed)
             {
                 entry.Blocked = false;
                 Adopt(entry, anchor, anchorBox, target);
-                Report(anchorBox, gap, target, bounds, rects.Count - 1, skipped, false, result);
+                Report(anchorBox, gap, target, bounds, obstacles.Count - 1, skipped, false, result);
             }
             else
             {
                 // No legal slot next to the anchor: hidden and unclickable. Neighbours are never
                 // moved; the maintenance loop re-tries on the next page event / layout change.
                 entry.Blocked = true;
-                Report(anchorBox, gap, default(Box), bounds, rects.Count - 1, skipped, true, result);
+                Report(anchorBox, gap, default(Box), bounds, obstacles.Count - 1, skipped, true, result);
                 entry.ApplyVisibility(false);
                 // Entries.Apply runs here as well, so the block takes effect in the policy pass at
                 // once and not only at the next refresh.
@@ -512,9 +507,8 @@ namespace SelroTra.RandomLevel
                 return;
             }
 
-            Box actual;
             // A mismatch only warns; Maintain re-places the clone right after this check.
-            if (_entry.StillWhereAsked(out actual))
+            if (_entry.StillWhereAsked(out Box actual))
             {
                 return;
             }
@@ -522,7 +516,7 @@ namespace SelroTra.RandomLevel
             Plugin.WarnOnce("lobby-drift", new InvalidOperationException("the page moved the entry after it was placed: asked " + _entry.Asked + " but it is at " + actual + " (parent='" + SafeName(_entry.Parent) + "')"));
         }
 
-        private static void HideNow(string reason)
+        private static void HideNow(string warnKey)
         {
             if (_entry == null || !_entry.Alive())
             {
@@ -539,7 +533,7 @@ namespace SelroTra.RandomLevel
             _entry.Blocked = true;
             _entry.ApplyVisibility(false);
             Entries.Apply(EntryPoint.Lobby);
-            Plugin.WarnOnce(reason, new InvalidOperationException("neither the deploy nor the ready button is displayed on the lobby row: the entry is hidden and unclickable until one of them is shown again"));
+            Plugin.WarnOnce(warnKey, new InvalidOperationException("neither the deploy nor the ready button is displayed on the lobby row: the entry is hidden and unclickable until one of them is shown again"));
         }
 
         private static string SafeName(CellMenu.CM_Item item)

@@ -68,7 +68,7 @@ internal static partial class RundownEntry
     };
 
     /// <summary>
-    /// Order matters: ArenaOtherSlotBox skips Slots[0], so only the matchmake slot treats the
+    /// Order matters: AddOtherSlotBox skips Slots[0], so only the matchmake slot treats the
     /// select clone as an obstacle. LiveSlot also prefers the select slot when both are alive.
     /// </summary>
     private static readonly Slot[] Slots = { SelectSlot, MatchmakeSlot };
@@ -192,10 +192,10 @@ internal static partial class RundownEntry
     // down whenever both carry an entry.
     internal static void Maintain()
     {
-        var rundownOn = Plugin.Switches.Wants(EntryPoint.RundownSelect);
+        var selectOn = Plugin.Switches.Wants(EntryPoint.RundownSelect);
         var matchmakeOn = Plugin.Switches.Wants(EntryPoint.RundownMatchmake);
         // With both switches off, both clones are torn down even when the page is not ready.
-        if (!rundownOn && !matchmakeOn)
+        if (!selectOn && !matchmakeOn)
         {
             Detach(SelectSlot);
             Detach(MatchmakeSlot);
@@ -208,7 +208,7 @@ internal static partial class RundownEntry
         SweepStaleClones();
         // The select slot is preferred when both switches are on. wanted is always switched on,
         // because the case where both are off has already returned.
-        var wanted = rundownOn ? SelectSlot : MatchmakeSlot;
+        var wanted = selectOn ? SelectSlot : MatchmakeSlot;
         // Precedence is remembered owner, then a live slot, then the preferred slot. For example,
         // with both switches on and matchmake already owning the page, matchmake keeps it, so the
         // button does not jump rows.
@@ -227,11 +227,11 @@ internal static partial class RundownEntry
         // The other slot is only probed while the owner has no placed entry and both do not
         // share an anchor.
         var handOverWanted = Wanted(other);
-        // Footing needs the other slot switched on and SameAnchorAs reporting that the two slots
+        // handOverDifferentAnchor needs the other slot switched on and SameAnchorAs reporting that the two slots
         // do not share an anchor.
-        var handOverFooting = handOverWanted && !SameAnchorAs(owner, other);
+        var handOverDifferentAnchor = handOverWanted && !SameAnchorAs(owner, other);
         var handOverLegal = false;
-        if (handOverFooting && !ownerPlaced)
+        if (handOverDifferentAnchor && !ownerPlaced)
         {
             // CanPlace only measures, so probing the other slot does not disturb the owner's
             // clone.
@@ -244,7 +244,7 @@ internal static partial class RundownEntry
         // When OwnerHandoverPolicy agrees, the owner's clone is destroyed first and the other slot
         // is built. owner switches only if that build ends placed; otherwise the old owner keeps
         // ownership with no clone.
-        if (OwnerHandoverPolicy.Decide(new HandoverFacts(ownerPlaced, handOverWanted, handOverFooting, handOverLegal), out var handover))
+        if (OwnerHandoverPolicy.Decide(new HandoverFacts(ownerPlaced, handOverWanted, handOverDifferentAnchor, handOverLegal), out var handoverReason))
         {
             Detach(owner);
             owner = MaintainSlot(other) ? other : owner;
@@ -268,7 +268,7 @@ internal static partial class RundownEntry
         {
             var ownerLive = owner.Entry != null && owner.Entry.Alive() && !owner.Entry.Blocked;
             Plugin.LogInfo($"rundown entry owner: {previous?.Point.ToString() ?? "<none>"} -> {owner.Point} " +
-                     $"(stage '{Stage()}', {handover}){(ownerLive ? string.Empty : ", no legal slot yet")}");
+                     $"(stage '{Stage()}', {handoverReason}){(ownerLive ? string.Empty : ", no legal slot yet")}");
         }
     }
 
@@ -286,7 +286,7 @@ internal static partial class RundownEntry
         var anchor = AnchorOf(slot, out var which);
         if (anchor == null) return false;
         Transform space = null;
-        try { space = ((Component)anchor).transform.parent; }
+        try { space = anchor.transform.parent; }
         catch (Exception e) { Plugin.WarnOnce($"{slot.LogLabel}-probe-parent", e); }
         if (space == null)
         {
@@ -294,19 +294,19 @@ internal static partial class RundownEntry
             return false;
         }
         // A null snapshot makes Measure capture fresh neighbours, the same inputs Place would use.
-        if (!Measure(slot, anchor, space, null, out var target, out var obstacles, out var bounds, out int earlier))
+        if (!Measure(slot, anchor, space, null, out var anchorBox, out var obstacles, out var bounds, out _))
         {
             why = "the anchor has no measurable rectangle";
             return false;
         }
         // Uses the same 80f and 4f arguments as Place, so the probe and a real placement give the
         // same answer.
-        float above = UiPlacement.RowPitchAbove(target, obstacles, 80f);
-        float below = UiPlacement.RowPitch(target, obstacles, 80f);
+        float above = UiPlacement.RowPitchAbove(anchorBox, obstacles, UiPlacement.NativeRowPitch);
+        float below = UiPlacement.RowPitch(anchorBox, obstacles, UiPlacement.NativeRowPitch);
         // The target, skipped and row outputs are discarded; only whether the result is Placed
         // matters.
         var result = UiPlacement.TrySlotNear(
-            target, above, below, 4f, obstacles,
+            anchorBox, above, below, UiPlacement.RowPadding, obstacles,
             MaxRowsAbove, MaxRowsBelow, bounds, out _, out _, out _);
         why = $"anchor '{which}': {result}";
         return result == SlotResult.Placed;
@@ -370,7 +370,7 @@ internal static partial class RundownEntry
                 var transform = stale[i];
                 // The current clone of any live slot is kept; every other match is retired.
                 if (transform == null || IsLiveClone(transform)) continue;
-                var cloned = ((Component)transform).GetComponent<CM_Item>();
+                var cloned = transform.GetComponent<CM_Item>();
                 // IntPtr.Zero is passed when the stale clone carries no CM_Item.
                 var pointer = cloned == null ? IntPtr.Zero : cloned.Pointer;
                 Plugin.LogInfo($"rundown entry: removed a stale clone '{transform.name}' from '{SafeName(transform.parent)}' " +
@@ -410,7 +410,7 @@ internal static partial class RundownEntry
         {
             if (Slots[i].Entry is { } entry && entry.Alive())
             {
-                try { if (entry.Item != null && ((Component)entry.Item).transform == transform) return true; }
+                try { if (entry.Item != null && entry.Item.transform == transform) return true; }
                 catch (Exception) { /* ignore */ }
             }
         }
@@ -446,7 +446,7 @@ internal static partial class RundownEntry
         // different parent can force a rebuild.
         var alive = slot.Entry != null && slot.Entry.Alive();
         var sameInstance = alive && slot.Entry.IsAnchor(anchor);
-        var sameParent = alive && slot.Entry.IsSameParent(((Component)anchor).transform.parent);
+        var sameParent = alive && slot.Entry.IsSameParent(anchor.transform.parent);
         if (EntryAnchor.NeedsRebuild(slot.Entry != null, alive, sameInstance, sameParent))
         {
             if (slot.Entry != null && alive)
@@ -457,7 +457,7 @@ internal static partial class RundownEntry
             Detach(slot);
             slot.Watch.Forget();
             if (!Build(slot, anchor, which)) return;
-            // Recorded so that a later Placed action from the watch is not logged as a change.
+            // Recorded so that a later Place action from the watch is not logged as a change.
             slot.LastAction = PlacementAction.Place;
             Entries.Apply(slot.Point);
             return;
@@ -527,7 +527,7 @@ internal static partial class RundownEntry
     {
         which = "none";
         if (_page == null || _page.WasCollected) return null;
-        // Any point other than MenuSelect uses the matchmake candidate order.
+        // Any point other than RundownSelect uses the matchmake candidate order.
         var candidates = slot.Point == EntryPoint.RundownSelect ? SelectAnchorCandidates : MatchmakeAnchorCandidates;
         // Accumulates one "name=state" pair per candidate tried, for example
         // "m_selectRundownButton=missing, m_matchmakeAllButton=drawn[...]".
@@ -587,7 +587,7 @@ internal static partial class RundownEntry
             catch (Exception e) { Plugin.WarnOnce("rundown-anchor-collider", e); interactable = true; }
             bool visible;
             // Visibility is the component's own IsVisible; an exception reads as not visible.
-            try { visible = ((RectTransformComp)item).IsVisible; }
+            try { visible = item.IsVisible; }
             catch (Exception) { visible = false; }
             return new AnchorCandidate(true, measurable, interactable, visible);
         }
@@ -599,7 +599,7 @@ internal static partial class RundownEntry
     {
         try
         {
-            var rectTransform = ((RectTransformComp)item).RectTrans;
+            var rectTransform = item.RectTrans;
             if (rectTransform == null) return false;
             var rect = rectTransform.rect;
             // Both sides must exceed one unit; for example, a 0-by-40 rect reads as not
@@ -666,22 +666,22 @@ internal static partial class RundownEntry
         var neighbours = new System.Collections.Generic.List<Box>();
         if (snapshot != null) neighbours.AddRange(snapshot.Boxes);
         neighbours.Add(anchorBox);
-        // earlier is either 0 or 1: the count of other-slot clone boxes added.
-        int earlier = ArenaOtherSlotBox(slot, space, neighbours);
+        // otherSlotBoxes is either 0 or 1: the count of other-slot clone boxes added.
+        int otherSlotBoxes = AddOtherSlotBox(slot, space, neighbours);
         AddHostAreaObstacle(space, neighbours);
         var pageRect = PageRect();
         var bounds = NativeEntry.BoxIn(pageRect, space);
 
         // The nearest free row around the anchor, within the page bounds; otherwise blocked.
-        var above = UiPlacement.RowPitchAbove(anchorBox, neighbours, 80f);
-        var below = UiPlacement.RowPitch(anchorBox, neighbours, 80f);
+        var above = UiPlacement.RowPitchAbove(anchorBox, neighbours, UiPlacement.NativeRowPitch);
+        var below = UiPlacement.RowPitch(anchorBox, neighbours, UiPlacement.NativeRowPitch);
         var result = UiPlacement.TrySlotNear(
-            anchorBox, above, below, 4f, neighbours,
+            anchorBox, above, below, UiPlacement.RowPadding, neighbours,
             MaxRowsAbove, MaxRowsBelow, bounds,
             out var target, out var skipped, out var rowsUp);
         // The reported count leaves out the anchor and the other clone. For example, 5 snapshot
         // boxes, the anchor, the other clone and the host area make 8, reported as 8 - 1 - 1 = 6.
-        Report(slot, anchorBox, result, target, bounds, neighbours.Count - 1 - Math.Max(0, earlier), skipped,
+        Report(slot, anchorBox, result, target, bounds, neighbours.Count - 1 - Math.Max(0, otherSlotBoxes), skipped,
             $"pitch={above:0.##}/{below:0.##}", rowsUp);
         // Only a Placed result unblocks the clone and moves it. Any other result hides it and
         // reapplies the entry state for that point.
@@ -701,22 +701,22 @@ internal static partial class RundownEntry
     // The measurement Place works from, with nothing parented, moved or shown.
     private static bool Measure(Slot slot, CM_Item anchor, Transform space,
         NeighbourSnapshot snapshot,
-        out Box anchorBox, out System.Collections.Generic.List<Box> neighbours, out Box bounds, out int earlier)
+        out Box anchorBox, out System.Collections.Generic.List<Box> neighbours, out Box bounds, out int otherSlotBoxes)
     {
         // Every out value is set before the first return, so callers can read them even on
         // failure.
         neighbours = new System.Collections.Generic.List<Box>();
         bounds = default;
-        earlier = 0;
+        otherSlotBoxes = 0;
         anchorBox = default;
         if (slot == null || anchor == null || space == null) return false;
         try { anchorBox = NativeEntry.BoxIn(anchor.RectTrans, space); }
         catch (Exception e) { Plugin.WarnOnce($"{slot.LogLabel}-measure", e); return false; }
         if (!anchorBox.IsUsable) return false;
-        var pass = snapshot ?? Capture(space);
-        if (pass != null) neighbours.AddRange(pass.Boxes);
+        var captured = snapshot ?? Capture(space);
+        if (captured != null) neighbours.AddRange(captured.Boxes);
         neighbours.Add(anchorBox);
-        earlier = ArenaOtherSlotBox(slot, space, neighbours);
+        otherSlotBoxes = AddOtherSlotBox(slot, space, neighbours);
         AddHostAreaObstacle(space, neighbours);
         // Same obstacle set and bounds as Place, built in the same order.
         bounds = NativeEntry.BoxIn(PageRect(), space);
@@ -738,7 +738,7 @@ internal static partial class RundownEntry
             // The host area may be a RectTransform itself, or else the RectTransform is fetched
             // from the same object.
             var rectTransform = hostArea as RectTransform
-                                ?? ((Component)hostArea).GetComponent<RectTransform>();
+                                ?? hostArea.GetComponent<RectTransform>();
             if (rectTransform == null) return;
             var area = NativeEntry.BoxIn(rectTransform, space);
             if (area.IsUsable) neighbours.Add(area);
@@ -751,7 +751,7 @@ internal static partial class RundownEntry
 
     // The other slot's own clone as an obstacle for every slot but the first; returns how
     // many boxes were added.
-    private static int ArenaOtherSlotBox(Slot slot, Transform space,
+    private static int AddOtherSlotBox(Slot slot, Transform space,
         System.Collections.Generic.List<Box> neighbours)
     {
         // Slots[0] never treats the other clone as an obstacle, so only the later slot steps
@@ -784,14 +784,14 @@ internal static partial class RundownEntry
     }
 
     private static void Report(Slot slot, Box anchorBox, SlotResult result, Box placed, Box bounds,
-        int neighbours, int skipped, string measure, int rowsUp)
+        int neighbours, int skipped, string pitch, int rowsUp)
     {
         // rowsUp above zero means the row is above the anchor; otherwise skipped gives the row
         // below. For example, rowsUp 2 gives " (row +2 above the anchor)".
         var side = result == SlotResult.Placed
             ? (rowsUp > 0 ? $" (row +{rowsUp} above the anchor)" : $" (row {skipped} below the anchor)")
             : string.Empty;
-        var summary = $"{slot.LogLabel} slot: anchor {anchorBox} {measure} placed {placed} result={result}{side} " +
+        var summary = $"{slot.LogLabel} slot: anchor {anchorBox} {pitch} placed {placed} result={result}{side} " +
                       $"neighbours={neighbours} skipped={skipped} pageBounds={bounds} parent='{SafeName(slot.Entry?.Parent)}'";
         // Only a changed summary is logged; Blocked results are logged as warnings.
         if (slot.LastPlacement != summary)
