@@ -227,8 +227,8 @@ internal static partial class RundownEntry
         // The other slot is only probed while the owner has no placed entry and both do not
         // share an anchor.
         var handOverWanted = Wanted(other);
-        // handOverDifferentAnchor needs the other slot switched on and SameAnchorAs reporting that the two slots
-        // do not share an anchor.
+        // handOverDifferentAnchor needs the other slot switched on and SameAnchorAs reporting that
+        // the two slots do not share an anchor.
         var handOverDifferentAnchor = handOverWanted && !SameAnchorAs(owner, other);
         var handOverLegal = false;
         if (handOverDifferentAnchor && !ownerPlaced)
@@ -299,7 +299,7 @@ internal static partial class RundownEntry
             why = "the anchor has no measurable rectangle";
             return false;
         }
-        // Uses the same 80f and 4f arguments as Place, so the probe and a real placement give the
+        // Uses the same row pitch and padding as Place, so the probe and a real placement give the
         // same answer.
         float above = UiPlacement.RowPitchAbove(anchorBox, obstacles, UiPlacement.NativeRowPitch);
         float below = UiPlacement.RowPitch(anchorBox, obstacles, UiPlacement.NativeRowPitch);
